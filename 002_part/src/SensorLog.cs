@@ -15,7 +15,6 @@ using System.Text;
 using System.Windows;
 using Microsoft.Win32;
 
-[assembly: System.Reflection.AssemblyVersion("2.2.2.0")]
 
 static class SensorLog {
   /// <summary>
