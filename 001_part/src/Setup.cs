@@ -19,13 +19,15 @@ internal class Setup{const string Title="Forjados Performance 2.2.2";static stri
  /// throws and Main returns 1.
  /// </summary>
  static byte[] Data(){using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("Performance"))using(var m=new MemoryStream()){s.CopyTo(m);var data=m.ToArray();if(Hash(data)!="85147AE434B4B0AFCB9DCDD455690BC69BAF84554D309F4F594FE8F3E41A57B2")throw new IOException("Falha na verificação do aplicativo.");return data;}}
+ // Where the runtime has no COM activation (Mono), the WScript.Shell stand-in built in stubs/ serves.
+ static Type Shell(){try{return Type.GetTypeFromProgID("WScript.Shell");}catch(NotImplementedException){return Type.GetType("WScript.Shell",true);}}
  static void Change(bool remove)
  {var data=Data();
   if(Directory.Exists(Folder)&&(File.GetAttributes(Folder)&FileAttributes.ReparsePoint)!=0)throw new IOException("Pasta redirecionada.");
   // An identical existing copy passes, so a repair keeps it as is.
   if(File.Exists(Target)&&Hash(File.ReadAllBytes(Target))!=Hash(data))throw new IOException("O arquivo existente é diferente e foi preservado.");
   // CreateShortcut loads an existing .lnk, so TargetPath below reflects the file already on disk.
-  dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));dynamic link=shell.CreateShortcut(Shortcut);
+  dynamic shell=Activator.CreateInstance(Shell());dynamic link=shell.CreateShortcut(Shortcut);
   if(File.Exists(Shortcut)&&!string.Equals((string)link.TargetPath,Target,StringComparison.OrdinalIgnoreCase))throw new IOException("Atalho de outro aplicativo. Nenhum arquivo alterado.");
   // The folder is deleted only when nothing else remains in it.
   if(remove){File.Delete(Target);File.Delete(Shortcut);if(Directory.Exists(Folder)&&Directory.GetFileSystemEntries(Folder).Length==0)Directory.Delete(Folder);return;}

@@ -62,7 +62,7 @@ partial class App
         try {
             // The script is looked up in the Jalmevio folder under `Energy.dir`. If it is missing,
             // this throws, so the catch shows the standard message.
-            string script = System.IO.Path.Combine(Energy.dir + "Jalmevio", "Compile-LatencyMonX.ps1"); if (!File.Exists(script)) throw new FileNotFoundException("Compile-LatencyMonX.ps1");
+            string script = System.IO.Path.Combine(Energy.dir, "Jalmevio", "Compile-LatencyMonX.ps1"); if (!File.Exists(script)) throw new FileNotFoundException("Compile-LatencyMonX.ps1");
             await Task.Run(() => {
                 Process p = Process.Start(new ProcessStartInfo { FileName = "powershell.exe", Arguments = "-NoLogo -NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + script + "\" -Source Measure -Force", UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
                 // Waits at most 150000 ms (150 s), then kills the process. A failed kill is

@@ -72,7 +72,7 @@ partial class App
                 // The lambda runs after the await, and a for loop shares one i across iterations,
                 // so j holds this pass's index.
                 int j = i;
-                await System.Threading.Tasks.Task.Run(() => Optional.Revert(j));
+                await System.Threading.Tasks.Task.Run(() => Optional.Apply(j, true));
                 if (File.Exists(Optional.Backup(i))) failed.Add(Optional.Title(i));
             }
         }

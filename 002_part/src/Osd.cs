@@ -15,6 +15,39 @@ static partial class Osd {
         } catch (System.IO.IOException) { return false; } catch (UnauthorizedAccessException) { return false; }
     }
     /// <summary>
+    /// RTSS shared memory V2: header words at 0 signature 'RTSS', 4 version, 20 OSD entry size,
+    /// 24 OSD array offset, 28 OSD entry count, 32 OSD frame counter, 36 busy flag (2.14 on). An
+    /// entry holds the owner name at 256 and the text at 512 (szOSDEx, 2.7 on). Entry 0 is RTSS's
+    /// own: the first pass looks for the entry owned by Owner, the second claims a free one. null
+    /// clears the owned entry, which frees it. Each change bumps the frame counter.
+    /// </summary>
+    public static bool Write(MemoryMappedViewAccessor view, string text) {
+        uint version = view.ReadUInt32(4), size = view.ReadUInt32(20), start = view.ReadUInt32(24), count = view.ReadUInt32(28);
+        if (view.ReadUInt32(0) != 0x52545353 || version < 0x20007 || size < 4608 || start + (long)size * count > view.Capacity) return false;
+        bool locked = version >= 0x2000E;
+        if (locked) { if ((view.ReadInt32(36) & 1) != 0) return false; view.Write(36, 1); }
+        try {
+            byte[] me = System.Text.Encoding.ASCII.GetBytes(Owner + "\0");
+            long slot = -1;
+            for (int pass = 0; pass < 2 && slot < 0; pass++)
+                for (uint i = 1; i < count && slot < 0; i++) {
+                    long at = start + (long)i * size, n = 0;
+                    while (n < me.Length && view.ReadByte(at + 256 + n) == me[n]) n++;
+                    if (n == me.Length || pass == 1 && text != null && view.ReadByte(at + 256) == 0) slot = at;
+                }
+            // Nothing owned to clear counts as cleared; no free entry refuses the text.
+            if (slot < 0) return text == null;
+            if (text == null) view.WriteArray(slot, new byte[size], 0, (int)size);
+            else {
+                byte[] b = System.Text.Encoding.Default.GetBytes(text);
+                view.WriteArray(slot + 256, me, 0, me.Length);
+                view.WriteArray(slot + 512, b, 0, Math.Min(b.Length, 4095)); view.Write(slot + 512 + Math.Min(b.Length, 4095), (byte)0);
+            }
+            view.Write(32, view.ReadUInt32(32) + 1);
+            return true;
+        } finally { if (locked) view.Write(36, 0); }
+    }
+    /// <summary>
     /// Throws unless Write refuses while the word at 36 is 1 or the word at 28 is 99. Write must
     /// also put text at byte 512 of slot 256*37, clear it on null, and leave byte 5120 and the word
     /// at 32 unchanged.

@@ -235,4 +235,9 @@ internal static class Ledger
         }
         catch (Exception ex) { Log(titles[i], ex.Message); return "Falha ao aplicar ou restaurar. " + ex.Message; }
     }
+
+    /// <summary>
+    /// Undoes every item that has a backup and returns one result line per item undone.
+    /// </summary>
+    public static string[] Restore() { return Enumerable.Range(0, names.Length).Where(i => File.Exists(Backup(i))).Select(i => Apply(i, true)).ToArray(); }
 }

@@ -615,6 +615,10 @@ class Frames
     }
     public static double? Read() { return At(clock.ElapsedMilliseconds); }
     /// <summary>
+    /// One line for logs, e.g. "FPS do jogo|pm=ativo|linha=12ms|recentes=34|cadeia=0x1F0".
+    /// </summary>
+    public static string Diagnostics { get { var p = pm; lock (gate) return state + "|pm=" + (p == null ? "nenhum" : p.HasExited ? "encerrado" : "ativo") + "|linha=" + (received == 0 ? "-" : clock.ElapsedMilliseconds - received + "ms") + "|recentes=" + recent.Count + "|cadeia=" + currentChain + (blocked ? "|bloqueado" : ""); } }
+    /// <summary>
     /// Returns frames per second for the chain with the most frames since the previous call, or
     /// null when data is stale.
     /// </summary>
