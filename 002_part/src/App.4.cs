@@ -100,7 +100,7 @@ internal partial class App {
                     Hardware.interval = IsForeground(target) ? 200 : 1000; Hardware.Publish();
                     // Limits temperature reads to one per second, even though the timer fires
                     // every 200 ms.
-                    if (ownsControl && clock.ElapsedMilliseconds - thermal >= 1000) { CpuThermal.ReadRequested(); thermal = (int)clock.ElapsedMilliseconds; }
+                    if (ownsControl && clock.ElapsedMilliseconds - thermal >= 1000) { CpuThermal.Refresh(); thermal = (int)clock.ElapsedMilliseconds; }
                     RenderHudState();
                     // Stops when frames have been stamped, the stream has run 20 s and at least
                     // 100 frames exist, or after a 140 s cap. The log line for this tick is still

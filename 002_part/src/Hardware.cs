@@ -522,6 +522,11 @@ internal class Hardware {
         worker.Start();
     }
     /// <summary>
+    /// Applies the newest queued sample at once on the calling (UI) thread, as the dispatcher
+    /// callback does; the callback then finds nothing left to apply.
+    /// </summary>
+    public static void Publish() { var ready = Interlocked.Exchange(ref latest, null); if (ready != null && !done.WaitOne(0)) ready.Apply(); }
+    /// <summary>
     /// When a worker exists, it closes the drivers itself, and Close waits up to 1.5 s for it.
     /// Without a worker, the drivers are closed here.
     /// </summary>
