@@ -58,7 +58,7 @@ partial class App
     /// </summary>
     static async void ImportDpc()
     {
-        await Task.Delay(1500);
+        await Task.Delay(1500); string note;
         try {
             // The script is looked up in the Jalmevio folder under `Energy.dir`. If it is missing,
             // this throws, so the catch shows the standard message.
@@ -71,15 +71,16 @@ partial class App
                 // A non-zero exit code counts as failure even when the process finished in time.
                 if (p.ExitCode != 0) throw new InvalidOperationException("Código " + p.ExitCode);
             });
-            Say("notice", "Leitura do aplicativo DPC atualizada.");
-        } catch (Exception ex) { Say("notice", "Mostrando a última leitura válida. " + ex.Message); } finally { phase = null; Page(tab); }
+            note = "Leitura do aplicativo DPC atualizada.";
+        } catch (Exception ex) { note = "Mostrando a última leitura válida. " + ex.Message; } finally { phase = null; Page(tab); }
+        Say("notice", note);
     }
     /// <summary>
     /// Shows the "Restaurando" phase while `Ledger.Restore` runs off the UI thread. The notice
     /// shows only the first log line, or a "nothing to restore" message when the array is empty.
     /// </summary>
     static async void RestoreGroup()
-    { phase = "Restaurando"; Page(tab); try { string[] logs = await Task.Run(() => Ledger.Restore()); Say("notice", logs.Length > 0 ? "Restaurado\n" + logs[0] : "Não há ajustes para restaurar."); } catch (Exception ex) { Say("notice", ex.Message); } finally { phase = null; Page(tab); } }
+    { phase = "Restaurando"; Page(tab); string note; try { string[] logs = await Task.Run(() => Ledger.Restore()); note = logs.Length > 0 ? "Restaurado\n" + logs[0] : "Não há ajustes para restaurar."; } catch (Exception ex) { note = ex.Message; } finally { phase = null; Page(tab); } Say("notice", note); }
     /// <summary>
     /// Status text is chosen by priority: no RTSS, then overlay off, then no game, then published
     /// or not. The first condition that matches wins.

@@ -29,6 +29,7 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 
 [assembly:System.Reflection.AssemblyVersion("2.2.2.0")]
+[assembly:System.Runtime.CompilerServices.InternalsVisibleTo("ForjadosPerformance.Tests")]
 
 internal partial class App
 {

@@ -49,8 +49,8 @@ static partial class Osd {
     }
     /// <summary>
     /// Throws unless Write refuses while the word at 36 is 1 or the word at 28 is 99. Write must
-    /// also put text at byte 512 of slot 256*37, clear it on null, and leave byte 5120 and the word
-    /// at 32 unchanged.
+    /// also put text at byte 512 of slot 256*37, clear it on null, leave byte 5120 unchanged and
+    /// count each of its three writes in the frame word at 32.
     /// </summary>
     public static void Verify() {
         using (var map = MemoryMappedFile.CreateNew(null, 16384))

@@ -8,9 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-// The csproj's InternalsVisibleTo item is not emitted while GenerateAssemblyInfo is off.
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ForjadosPerformance.Tests")]
-
 class Run
 {
     const int Bins = 14000;
