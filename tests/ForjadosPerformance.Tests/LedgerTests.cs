@@ -37,6 +37,17 @@ public class LedgerTests : IDisposable
     }
 
     [Fact]
+    public void RestoreUndoesWhatHasABackup()
+    {
+        Assert.Empty(Ledger.Restore());
+        Ledger.Apply(0, false);
+        string[] lines = Ledger.Restore();
+        Assert.Single(lines);
+        Assert.StartsWith("Modo de Jogo", lines[0]);
+        Assert.Equal("-", Ledger.Value(0));
+    }
+
+    [Fact]
     public void UndoRefusesAValueChangedElsewhere()
     {
         Ledger.Apply(0, false);
