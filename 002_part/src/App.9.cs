@@ -52,6 +52,9 @@ partial class App
             Acquire();
         }
         Energy.Init(); LoadSettings(); LoadTheme(); LoadOverlay22();
+        // Like DetectGame on gaining control: priorities and animations an earlier run left changed
+        // go back (Energy.Init already restored its plan).
+        if (ownsControl) { Priorities22(true); RecoverFx(); }
         Application app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         LoadWindow(); panel = El<StackPanel>("controls");
         Hardware.Init(); if (Hardware.amd) El<System.Windows.Shapes.Path>("mark2").Data = El<System.Windows.Shapes.Path>("mark0").Data;
