@@ -89,7 +89,7 @@ partial class App
                 // Lists devices with a non-zero error code, display events with ID 4101 from the
                 // last 14 days, and every signed driver that has a device name, sorted by device.
                 ActionButton("Inventário e falhas", false, () => Job22(() => PS22("'Dispositivos com código de erro'\r\nGet-CimInstance Win32_PnPEntity -Filter 'ConfigManagerErrorCode <> 0' | ForEach-Object {$_.Name+'   '+$_.ConfigManagerErrorCode}\r\n'Eventos de vídeo recentes'\r\nGet-WinEvent -FilterHashtable @{LogName='System';Id=4101;StartTime=(Get-Date).AddDays(-14)} -MaxEvents 6 -ErrorAction SilentlyContinue | ForEach-Object {$_.TimeCreated.ToString()+'  '+$_.Message}\r\n'Drivers por dispositivo'\r\nGet-CimInstance Win32_PnPSignedDriver | Where-Object DeviceName | Sort-Object DeviceName | ForEach-Object {$_.DeviceName+'   '+$_.DriverProviderName+'   '+$_.DriverVersion}")));
-                ActionButton("Importar ETL", false, ImportDpc);
+                ActionButton("Importar ETL", false, OpenEtl);
                 ActionButton("Windows Update", false, () => SystemPage("windowsupdate"));
                 break;
             case 4:

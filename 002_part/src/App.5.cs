@@ -76,6 +76,18 @@ partial class App
         Say("notice", note);
     }
     /// <summary>
+    /// Lets the user pick an .etl trace and runs `Optional.DpcReport` on it off the UI thread; the
+    /// notice shows the saved report's path or the report's own message. A cancelled pick does nothing.
+    /// </summary>
+    static async void OpenEtl()
+    {
+        var d = new Microsoft.Win32.OpenFileDialog { Title = "Selecione o rastreamento ETL", Filter = "Rastreamento ETL|*.etl", CheckFileExists = true };
+        if (d.ShowDialog(w) != true) return;
+        string file = d.FileName, note;
+        try { note = await Task.Run(() => Optional.DpcReport(file)); } catch (Exception ex) { note = ex.Message; }
+        Say("notice", note);
+    }
+    /// <summary>
     /// Shows the "Restaurando" phase while `Ledger.Restore` runs off the UI thread. The notice
     /// shows only the first log line, or a "nothing to restore" message when the array is empty.
     /// </summary>

@@ -76,7 +76,7 @@ partial class App
             DispatcherTimer done = new DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
             done.Tick += delegate {
                 done.Stop();
-                try { File.WriteAllText(output + "resumo.txt", "Prévia" + Summary()); Shot(output + "home.png"); CheckProfile(output); PreviewThemes(output); }
+                try { File.WriteAllText(output + "resumo.txt", "Prévia" + Summary()); Shot(output + "home.png"); PreviewThemes(output); CheckProfile(output); }
                 catch (Exception ex) { File.WriteAllText(output + "falha.txt", ex.ToString()); code = 1; }
                 app.Shutdown(code);
             };

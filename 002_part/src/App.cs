@@ -231,7 +231,7 @@ internal partial class App
         actions.Children.Add(Btn("Banda por aplicativo   ↗",()=>NativeTool("resmon.exe"),"#2A2B36"));
         actions.Children.Add(Btn("Limites de download   ↗",()=>SystemPage("delivery-optimization-advanced"),"#2A2B36"));
         actions.Children.Add(Btn("Atualizar hardware",new System.Action(RefreshInventory),"#2A2B36"));
-        actions.Children.Add(Btn("DPC e ISR   /   Abrir ETL",new System.Action(ImportDpc),"#2A2B36"));
+        actions.Children.Add(Btn("DPC e ISR   /   Abrir ETL",new System.Action(OpenEtl),"#2A2B36"));
         disks=Block("INVENTÁRIO   /   SISTEMA E VOLUMES");
         Info("O painel mostra a política do TRIM e o estado publicado pelo Windows. Uma unidade sem leitura exige diagnóstico do fabricante. O Monitor de Recursos detalha a rede por processo.",14);
         UpdateLab();

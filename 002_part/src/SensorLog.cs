@@ -53,6 +53,7 @@ static class SensorLog {
       // returned value is ignored.
       Read(path, out note);
       string dir = Path.GetDirectoryName(path);
+      Directory.CreateDirectory(Path.GetDirectoryName(Location));
       Ledger.Atomic(Location, dir);
       folder = dir;
       CpuThermal.Refresh();
