@@ -193,8 +193,9 @@ partial class App
             // the process during WaitForExit.
             var output = p.StandardOutput.ReadToEndAsync();
             var error = p.StandardError.ReadToEndAsync();
-            // After 60 seconds without exit a TimeoutException reaches Job22 as its message.
-            if (!p.WaitForExit(60000)) throw new TimeoutException("A consulta demorou demais. Confira o estado antes de repetir.");
+            // After 60 seconds without exit the process is killed and a TimeoutException reaches Job22
+            // as its message.
+            if (!p.WaitForExit(60000)) { try { p.Kill(); } catch { } throw new TimeoutException("A consulta demorou demais. Confira o estado antes de repetir."); }
             string text = output.Result.Trim(), errorText = error.Result;
             // Stderr with empty stdout counts as failure even on exit code 0; with stdout present
             // stderr is ignored, and a non-zero exit uses the printed message as the exception

@@ -91,9 +91,9 @@ internal partial class App {
                 // Each frame sample from Frames goes to session.Add, so session.count and its
                 // percentiles grow while capture follows the target PID.
                 Frames.Sample = session.Add; Frames.Restart(target); BuildHud(); hud.Title = "Forjados • Teste Roblox"; hud.Show(); hud.UpdateLayout();
-                // tick counts timer ticks; focus, updates, hidden and drawn count consecutive
-                // ticks and fall back to 0 when their condition breaks; thermal holds the clock
-                // time of the last temperature read.
+                // tick counts timer ticks; focus and drawn count consecutive ticks and fall back
+                // to 0 when their condition breaks; updates and hidden total the ticks with the HUD
+                // visible and hidden; thermal holds the clock time of the last temperature read.
                 Stopwatch clock = Stopwatch.StartNew(); int tick = 0, focus = 0, updates = 0, hidden = 0, drawn = 0, thermal = 0;
                 DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
                 timer.Tick += delegate {
@@ -116,7 +116,7 @@ internal partial class App {
                     if ((System.Threading.Interlocked.Exchange(ref raised, 0) | System.Threading.Interlocked.Exchange(ref forced, 0)) != 0) UpdateHud();
                     // tick was already incremented above, so the focus*100/tick ratios below never
                     // divide by zero.
-                    focus = IsForeground(target) ? focus + 1 : 0; updates = hud.IsVisible ? updates + 1 : 0; hidden = hud.IsVisible ? 0 : hidden + 1;
+                    focus = IsForeground(target) ? focus + 1 : 0; updates += hud.IsVisible ? 1 : 0; hidden += hud.IsVisible ? 0 : 1;
                     drawn = Interlocked.Exchange(ref presents, 0) != 0 ? drawn + 1 : 0;
                     if (updates >= 10 && focus * 100 / tick < 50 && hidden >= 10) {
                         hud.Hide();

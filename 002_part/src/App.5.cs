@@ -64,12 +64,13 @@ partial class App
             // this throws, so the catch shows the standard message.
             string script = System.IO.Path.Combine(Energy.dir, "Jalmevio", "Compile-LatencyMonX.ps1"); if (!File.Exists(script)) throw new FileNotFoundException("Compile-LatencyMonX.ps1");
             await Task.Run(() => {
-                Process p = Process.Start(new ProcessStartInfo { FileName = "powershell.exe", Arguments = "-NoLogo -NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + script + "\" -Source Measure -Force", UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+                using (Process p = Process.Start(new ProcessStartInfo { FileName = "powershell.exe", Arguments = "-NoLogo -NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + script + "\" -Source Measure -Force", UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden })) {
                 // Waits at most 150000 ms (150 s), then kills the process. A failed kill is
                 // ignored, and the timeout is still reported.
                 if (!p.WaitForExit(150000)) { try { p.Kill(); } catch { } throw new TimeoutException("O importador demorou mais que o esperado."); }
                 // A non-zero exit code counts as failure even when the process finished in time.
                 if (p.ExitCode != 0) throw new InvalidOperationException("Código " + p.ExitCode);
+                }
             });
             note = "Leitura do aplicativo DPC atualizada.";
         } catch (Exception ex) { note = "Mostrando a última leitura válida. " + ex.Message; } finally { phase = null; Page(tab); }

@@ -30,6 +30,7 @@ public class Bench
         // The bar moves from -130 to 130 px in 1 s and then back, a 2 s cycle that repeats until
         // the window closes.
         t.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(-130, 130, TimeSpan.FromSeconds(1)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever });
+        w.Closed += delegate { t.BeginAnimation(TranslateTransform.XProperty, null); };
         return w;
     }
 }
