@@ -8,11 +8,11 @@ using System.Collections.Generic;
 
 partial class App
 {
-    static readonly string[] labels21 = { "FPS médio", "FPS mín.", "FPS máx.", "1% low", "0,1% low", "CPU %", "GPU %", "CPU °C", "GPU °C", "Picos > 50 ms" };
+    static readonly string[] benchLabels = { "FPS médio", "FPS mín.", "FPS máx.", "1% low", "0,1% low", "CPU %", "GPU %", "CPU °C", "GPU °C", "Picos > 50 ms" };
     const string header = "Data;Jogo;Duração;FPS médio;Mín.;1% low;Máx.;GPU °C;Plano";
     static List<double?[]> rounds = new List<double?[]>();
     static string statusBench = "Nenhuma série em andamento.", resultBench = "Ainda não há uma referência A completa.";
     static List<double> trail = new List<double>();
-    static List<string> spikes22 = new List<string>();
-    static string tune22 = "Com a série A salva, o teste mede B no modo leve e compara as três janelas.";
+    static List<string> spikeLog = new List<string>();
+    static string statusTune = "Com a série A salva, o teste mede B no modo leve e compara as três janelas.";
 }

@@ -60,11 +60,11 @@ partial class App
         }
         else
         {
-            report22 = Block("LIMPEZA   /   ARQUIVOS TEMPORÁRIOS");
-            report22.Text = running22 ? "Aguarde a operação em andamento." : Path.GetTempPath();
+            report = Block("LIMPEZA   /   ARQUIVOS TEMPORÁRIOS");
+            report.Text = jobRunning ? "Aguarde a operação em andamento." : Path.GetTempPath();
             // Only the top level of the temp folder; a file that is in use, read-only or denied
             // throws on Delete and is kept.
-            ActionButton("Limpar temporários", true, () => { if (Confirm("Excluir os arquivos temporários com mais de 7 dias? A exclusão não pode ser desfeita.")) Run22(() => {
+            ActionButton("Limpar temporários", true, () => { if (Confirm("Excluir os arquivos temporários com mais de 7 dias? A exclusão não pode ser desfeita.")) ChangeJob(() => {
                 int n = 0; long freed = 0; DateTime old = DateTime.UtcNow.AddDays(-7);
                 foreach (FileInfo f in new DirectoryInfo(Path.GetTempPath()).EnumerateFiles())
                     try { if (f.LastWriteTimeUtc > old || (f.Attributes & FileAttributes.ReparsePoint) != 0) continue; long size = f.Length; f.Delete(); n++; freed += size; }
@@ -101,7 +101,7 @@ partial class App
         }
     }
 
-    static void Debloat22() { OptionalRows(false); }
+    static void Debloat() { OptionalRows(false); }
 
     static async void Option(int i, bool undo)
     {
@@ -111,10 +111,10 @@ partial class App
         Page(tab); Say("notice", Optional.Title(i) + "   •   " + m);
     }
 
-    static void Sync22()
+    static void Sync()
     {
         Info("O horário do Windows vem do serviço de horário. Um relógio errado pode impedir logins e conexões seguras. A sincronização manual fica em Data e hora.", 14);
-        ActionButton("Verificar horário", false, () => Job22(() => PS22("$s=Get-Service w32time\r\n'Serviço de horário   •   '+$s.Status+'   •   início '+$s.StartType\r\n$p=Get-ItemProperty 'HKLM:\\SYSTEM\\CurrentControlSet\\Services\\W32Time\\Parameters'\r\n'Origem   •   '+$p.Type+'   •   '+$p.NtpServer\r\n'Fuso   •   '+(Get-TimeZone).DisplayName\r\n'Agora   •   '+(Get-Date).ToString()")));
+        ActionButton("Verificar horário", false, () => Job(() => RunPowerShell("$s=Get-Service w32time\r\n'Serviço de horário   •   '+$s.Status+'   •   início '+$s.StartType\r\n$p=Get-ItemProperty 'HKLM:\\SYSTEM\\CurrentControlSet\\Services\\W32Time\\Parameters'\r\n'Origem   •   '+$p.Type+'   •   '+$p.NtpServer\r\n'Fuso   •   '+(Get-TimeZone).DisplayName\r\n'Agora   •   '+(Get-Date).ToString()")));
         ActionButton("Data e hora", false, () => SystemPage("dateandtime"));
     }
 
@@ -122,18 +122,18 @@ partial class App
     /// The delayed entry: a hidden PowerShell waits 30 s and then runs the same command as launch.
     /// </summary>
     static string launch30 { get { return "\"" + Path.Combine(Environment.SystemDirectory, "WindowsPowerShell\\v1.0\\powershell.exe") + "\" -NoProfile -WindowStyle Hidden -Command \"Start-Sleep 30; & '" + exe.Replace("'", "''") + "' --tray\""; } }
-    static bool Delayed22()
+    static bool Delayed()
     {
         using (RegistryKey k = Registry.CurrentUser.OpenSubKey(runKey)) return k != null && launch30.Equals(k.GetValue("ForjadosPerformance"));
     }
     /// <summary>
     /// Switches the entry between launch and launch30; with no entry it writes the delayed one.
     /// </summary>
-    static void Delay22()
+    static void Delay()
     {
-        Run22(() => {
-            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(runKey)) k.SetValue("ForjadosPerformance", Delayed22() ? launch : launch30);
-            return (Delayed22() ? "O Forjados inicia 30 s após o login." : "O Forjados inicia junto com o login.") + " Mantenha o EXE nesta pasta.";
+        ChangeJob(() => {
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(runKey)) k.SetValue("ForjadosPerformance", Delayed() ? launch : launch30);
+            return (Delayed() ? "O Forjados inicia 30 s após o login." : "O Forjados inicia junto com o login.") + " Mantenha o EXE nesta pasta.";
         }, null);
     }
 

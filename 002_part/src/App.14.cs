@@ -1,7 +1,7 @@
 /*
  * Holds the game session's side work, the memory state and the frame step. FollowGame keeps the
- * hud on the game's screen; CloseSelected closes the approved apps when a game starts and Resume22
- * reopens them when it ends; Priorities22 lowers approved apps that stay open and writes each change
+ * hud on the game's screen; CloseSelected closes the approved apps when a game starts and Resume
+ * reopens them when it ends; Priorities lowers approved apps that stay open and writes each change
  * to a file, so the next instance in control can undo it; Reduce and RecoverFx switch the Windows
  * client-area animations with the original kept in fxFile. RenderHudState is the frame step: it
  * reads the FPS, feeds the session, the hud and the benchmark, and stamps what the Roblox check
@@ -31,9 +31,9 @@ partial class App
     static DateTime previous;
     static string message = "Nenhuma ação de memória nesta sessão.";
     static List<double> gaps = new List<double>(), lag = new List<double>();
-    static string latest22 = "";
+    static string latestCores = "";
     /// <summary>
-    /// Paths of the approved apps closed for the current match, reopened by Resume22.
+    /// Paths of the approved apps closed for the current match, reopened by Resume.
     /// </summary>
     static List<string> closed = new List<string>();
     /// <summary>
@@ -88,7 +88,7 @@ partial class App
         if (hud == null) return;
         IntPtr main = IntPtr.Zero;
         if (target != 0) try { using (Process p = Process.GetProcessById(target)) main = p.MainWindowHandle; } catch (Exception) { }
-        int x, y; Place22((main == IntPtr.Zero ? System.Windows.Forms.Screen.PrimaryScreen : System.Windows.Forms.Screen.FromHandle(main)).Bounds, out x, out y);
+        int x, y; Place((main == IntPtr.Zero ? System.Windows.Forms.Screen.PrimaryScreen : System.Windows.Forms.Screen.FromHandle(main)).Bounds, out x, out y);
         // HWND_TOPMOST with SWP_NOSIZE | SWP_NOACTIVATE.
         SetWindowPos(new WindowInteropHelper(hud).Handle, new IntPtr(-1), x, y, 0, 0, 0x11);
     }
@@ -116,22 +116,22 @@ partial class App
     static void CloseSelected()
     {
         foreach (string file in approved.ToList()) foreach (Process p in Running(file)) using (p) try { if (p.CloseMainWindow() && !closed.Contains(file)) closed.Add(file); } catch (Exception) { }
-        resume22 = closed.Count > 0;
-        if (resume22) Ledger.Log("Partida", "Aplicativos fechados   •   " + string.Join(", ", closed.Select(Path.GetFileName)));
+        resume = closed.Count > 0;
+        if (resume) Ledger.Log("Partida", "Aplicativos fechados   •   " + string.Join(", ", closed.Select(Path.GetFileName)));
     }
     /// <summary>
     /// At the end of a match, reopens off the UI thread the apps CloseSelected closed and that are
-    /// not running again; Run22 waits while resuming22 is set.
+    /// not running again; ChangeJob waits while resuming is set.
     /// </summary>
-    static async void Resume22()
+    static async void Resume()
     {
-        if (!resume22 || resuming22) return;
-        string[] list = closed.ToArray(); closed.Clear(); resume22 = false; resuming22 = true;
+        if (!resume || resuming) return;
+        string[] list = closed.ToArray(); closed.Clear(); resume = false; resuming = true;
         try
         {
             await Task.Run(() => { foreach (string file in list) try { if (File.Exists(file) && !Running(file).Any()) Process.Start(new ProcessStartInfo(file) { WorkingDirectory = Path.GetDirectoryName(file), UseShellExecute = false }); } catch (Exception) { } });
         }
-        finally { resuming22 = false; }
+        finally { resuming = false; }
     }
 
     /// <summary>
@@ -139,7 +139,7 @@ partial class App
     /// start time to priorityFile before each change. restore puts back to Normal every listed
     /// process that is still the same one and still BelowNormal, then deletes the file.
     /// </summary>
-    static void Priorities22(bool restore)
+    static void Priorities(bool restore)
     {
         if (preview || !ownsControl || (!restore && (target == 0 || approved.Count == 0))) return;
         try
@@ -198,13 +198,13 @@ partial class App
     /// Collects the per-core text off the UI thread (it blocks about a second) and shows it on the
     /// equipment tab; the next collection is due 2 s after this one ends.
     /// </summary>
-    static async void Refresh22()
+    static async void RefreshCores()
     {
-        collecting22 = true;
-        try { latest22 = await Task.Run(() => Hardware.Cores22()); }
-        catch (Exception ex) { latest22 = ex.Message; }
-        finally { collecting22 = false; next22 = ProbeData.Now + 2000; }
-        if (tab == "equipment" && cores22 != null) cores22.Text = latest22;
+        collectingCores = true;
+        try { latestCores = await Task.Run(() => Hardware.Cores()); }
+        catch (Exception ex) { latestCores = ex.Message; }
+        finally { collectingCores = false; nextCores = ProbeData.Now + 2000; }
+        if (tab == "equipment" && coresText != null) coresText.Text = latestCores;
     }
 
     /// <summary>

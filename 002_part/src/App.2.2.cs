@@ -7,7 +7,7 @@ using System.Windows.Controls;
 
 internal partial class App
 {
-    static bool Benefit22(string[] data)
+    static bool Benefit(string[] data)
     {
         if (data.Length != 8) return false;
         for (int w=2;w<5;w++)
@@ -23,12 +23,12 @@ internal partial class App
         }
         return true;
     }
-    static void TrialDone22(string[] data)
+    static void TrialDone(string[] data)
     {
-        if (!trial22) return;
-        trial22 = false;
-        tune22 = "Ajuste revertido. Não houve benefício consistente nas três janelas.";
-        if (Benefit22(data)) { tune22 = "As três comparações passaram. Ajuste revertido até sua confirmação."; pending22 = true; }
-        Ledger.Log("Auto Tuning", tune22);
+        if (!lightTrial) return;
+        lightTrial = false;
+        statusTune = "Ajuste revertido. Não houve benefício consistente nas três janelas.";
+        if (Benefit(data)) { statusTune = "As três comparações passaram. Ajuste revertido até sua confirmação."; lightPending = true; }
+        Ledger.Log("Auto Tuning", statusTune);
     }
 }

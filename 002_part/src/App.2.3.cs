@@ -1,8 +1,8 @@
 /*
  * Adds the extra Windows diagnostic sections, the overlay and session-history page, and the start
- * and finish of a game-session record. Diagnostic actions go through Job22, which runs the work
- * off the UI thread, blocks overlapping jobs with running22 and writes the result or error into
- * report22. Many of them hand a PowerShell script to PS22, which runs a hidden powershell.exe with
+ * and finish of a game-session record. Diagnostic actions go through Job, which runs the work
+ * off the UI thread, blocks overlapping jobs with jobRunning and writes the result or error into
+ * report. Many of them hand a script to RunPowerShell, which runs a hidden powershell.exe with
  * an encoded command and turns its output or failure into text or an exception. StartRun and
  * FinishRun bracket a session: the first creates session and hooks frame samples, the second
  * unhooks them, exports the run and appends it to a semicolon-separated journal of at most 100
@@ -28,7 +28,7 @@ partial class App
     /// the rest need the exact lowercase name, and IsFive sees the raw name. An unmatched
     /// 40-character name comes back as its first 28 characters.
     /// </summary>
-    static string Nice22(string raw)
+    static string GameTitle(string raw)
     {
         var l = raw.ToLowerInvariant();
         if (IsFive(raw)) return "FiveM";
@@ -43,17 +43,17 @@ partial class App
     }
 
     /// <summary>
-    /// Open22 has its own branch for three of these keys; "systemLab" falls through to the
+    /// OpenExtra has its own branch for three of these keys; "systemLab" falls through to the
     /// sectioned diagnostics view.
     /// </summary>
-    static bool Extra22(string key) { return key == "graphics" || key == "equipment" || key == "overlayPro" || key == "systemLab"; }
+    static bool IsExtra(string key) { return key == "graphics" || key == "equipment" || key == "overlayPro" || key == "systemLab"; }
 
-    static void Open22(string key)
+    static void OpenExtra(string key)
     {
-        if (key == "graphics") { Game22(); return; }
-        if (key == "overlayPro") { Overlay22(); return; }
-        if (key == "equipment") { Equipment22(); return; }
-        // Any other key gets the seven-section view; section22 outlives page rebuilds, so a
+        if (key == "graphics") { GraphicsPage(); return; }
+        if (key == "overlayPro") { OverlayPage(); return; }
+        if (key == "equipment") { EquipmentPage(); return; }
+        // Any other key gets the seven-section view; labSection outlives page rebuilds, so a
         // section button just stores its index and redraws.
         var choices = new WrapPanel();
         panel.Children.Add(choices);
@@ -62,52 +62,52 @@ partial class App
             // The loop variable c is shared across iterations, so each lambda captures its own
             // copy.
             int index = c;
-            choices.Children.Add(Btn(names[c], () => { section22 = index; Page(tab); }, c == section22 ? accent : "#2A2B36"));
+            choices.Children.Add(Btn(names[c], () => { labSection = index; Page(tab); }, c == labSection ? accent : "#2A2B36"));
         }
-        // report22 is rebuilt on every draw; a job started from an earlier draw writes its result
-        // into this new block, since Job22 reads report22 only when it finishes.
-        report22 = Block(names[section22].ToUpper() + "   /   WINDOWS");
-        report22.Text = running22 ? "Aguarde a operação em andamento." : "Escolha uma ação abaixo.";
-        switch (section22) {
+        // report is rebuilt on every draw; a job started from an earlier draw writes its result
+        // into this new block, since Job reads report only when it finishes.
+        report = Block(names[labSection].ToUpper() + "   /   WINDOWS");
+        report.Text = jobRunning ? "Aguarde a operação em andamento." : "Escolha uma ação abaixo.";
+        switch (labSection) {
             case 0:
-                Debloat22();
+                Debloat();
                 break;
             case 1:
-                Sync22();
+                Sync();
                 break;
             case 2:
                 Info("Compare os eventos de boot com os aplicativos registrados. O evento 101 aponta degradação observada pelo Windows. Desative apenas itens que reconhecer.", 14);
                 // Combines boot history with one script listing recent boot-degradation events (ID
                 // 101), startup commands, enabled scheduled tasks outside the Microsoft folder and
                 // auto-start services whose path lies outside the Windows directory.
-                ActionButton("Analisar boot", false, () => Job22(() => Optional.BootHistory() + "\n" + PS22("Get-WinEvent -FilterHashtable @{LogName='Microsoft-Windows-Diagnostics-Performance/Operational';Id=101} -MaxEvents 5 -ErrorAction SilentlyContinue | ForEach-Object {$_.TimeCreated.ToString()+'  '+$_.Message}\r\n'Itens de inicialização'\r\nGet-CimInstance Win32_StartupCommand | Select-Object -ExpandProperty Name\r\n'Tarefas ativas fora da pasta Microsoft'\r\nGet-ScheduledTask | Where-Object {$_.TaskPath -notlike '\\Microsoft\\*' -and $_.State -ne 'Disabled'} | Select-Object -ExpandProperty TaskName\r\n'Serviços automáticos fora da pasta Windows'\r\nGet-CimInstance Win32_Service | Where-Object {$_.StartMode -eq 'Auto' -and $_.PathName -notlike ('*'+$env:windir+'*')} | Select-Object -ExpandProperty DisplayName")));
-                ActionButton("Alternar atraso do Forjados • 30 s", false, Delay22);
+                ActionButton("Analisar boot", false, () => Job(() => Optional.BootHistory() + "\n" + RunPowerShell("Get-WinEvent -FilterHashtable @{LogName='Microsoft-Windows-Diagnostics-Performance/Operational';Id=101} -MaxEvents 5 -ErrorAction SilentlyContinue | ForEach-Object {$_.TimeCreated.ToString()+'  '+$_.Message}\r\n'Itens de inicialização'\r\nGet-CimInstance Win32_StartupCommand | Select-Object -ExpandProperty Name\r\n'Tarefas ativas fora da pasta Microsoft'\r\nGet-ScheduledTask | Where-Object {$_.TaskPath -notlike '\\Microsoft\\*' -and $_.State -ne 'Disabled'} | Select-Object -ExpandProperty TaskName\r\n'Serviços automáticos fora da pasta Windows'\r\nGet-CimInstance Win32_Service | Where-Object {$_.StartMode -eq 'Auto' -and $_.PathName -notlike ('*'+$env:windir+'*')} | Select-Object -ExpandProperty DisplayName")));
+                ActionButton("Alternar atraso do Forjados • 30 s", false, Delay);
                 ActionButton("Gerenciar inicialização", false, () => SystemPage("startupapps"));
                 break;
             case 3:
                 Info("Falhas de vídeo e dispositivos com erro merecem revisão. Confirme o modelo antes de atualizar. Atribuição de DPC e ISR exige um rastreamento.", 14);
                 // Lists devices with a non-zero error code, display events with ID 4101 from the
                 // last 14 days, and every signed driver that has a device name, sorted by device.
-                ActionButton("Inventário e falhas", false, () => Job22(() => PS22("'Dispositivos com código de erro'\r\nGet-CimInstance Win32_PnPEntity -Filter 'ConfigManagerErrorCode <> 0' | ForEach-Object {$_.Name+'   '+$_.ConfigManagerErrorCode}\r\n'Eventos de vídeo recentes'\r\nGet-WinEvent -FilterHashtable @{LogName='System';Id=4101;StartTime=(Get-Date).AddDays(-14)} -MaxEvents 6 -ErrorAction SilentlyContinue | ForEach-Object {$_.TimeCreated.ToString()+'  '+$_.Message}\r\n'Drivers por dispositivo'\r\nGet-CimInstance Win32_PnPSignedDriver | Where-Object DeviceName | Sort-Object DeviceName | ForEach-Object {$_.DeviceName+'   '+$_.DriverProviderName+'   '+$_.DriverVersion}")));
+                ActionButton("Inventário e falhas", false, () => Job(() => RunPowerShell("'Dispositivos com código de erro'\r\nGet-CimInstance Win32_PnPEntity -Filter 'ConfigManagerErrorCode <> 0' | ForEach-Object {$_.Name+'   '+$_.ConfigManagerErrorCode}\r\n'Eventos de vídeo recentes'\r\nGet-WinEvent -FilterHashtable @{LogName='System';Id=4101;StartTime=(Get-Date).AddDays(-14)} -MaxEvents 6 -ErrorAction SilentlyContinue | ForEach-Object {$_.TimeCreated.ToString()+'  '+$_.Message}\r\n'Drivers por dispositivo'\r\nGet-CimInstance Win32_PnPSignedDriver | Where-Object DeviceName | Sort-Object DeviceName | ForEach-Object {$_.DeviceName+'   '+$_.DriverProviderName+'   '+$_.DriverVersion}")));
                 ActionButton("Importar ETL", false, OpenEtl);
                 ActionButton("Windows Update", false, () => SystemPage("windowsupdate"));
                 break;
             case 4:
                 Info("Leitura sequencial de até 128 MiB de um arquivo local. O cache do Windows pode elevar a taxa. A busca de arquivos grandes examina somente a pasta escolhida.", 14);
-                ActionButton("Saúde dos discos", false, () => Job22(() => ProbeData.Inventory() + "\n" + PS22("Get-PhysicalDisk | ForEach-Object {$r=$_ | Get-StorageReliabilityCounter; $_.FriendlyName+'  '+$_.HealthStatus+'   °C '+$r.Temperature+'   desgaste (%) '+$r.Wear+'   erros de leitura '+$r.ReadErrorsTotal}")));
+                ActionButton("Saúde dos discos", false, () => Job(() => ProbeData.Inventory() + "\n" + RunPowerShell("Get-PhysicalDisk | ForEach-Object {$r=$_ | Get-StorageReliabilityCounter; $_.FriendlyName+'  '+$_.HealthStatus+'   °C '+$r.Temperature+'   desgaste (%) '+$r.Wear+'   erros de leitura '+$r.ReadErrorsTotal}")));
                 // The dialog runs on the UI thread; only the chosen path goes to the background
                 // job.
-                ActionButton("Medir leitura", false, () => { var d = new Microsoft.Win32.OpenFileDialog { CheckFileExists = true }; if (d.ShowDialog(w) == true) { string path = d.FileName; Job22(() => Read22(path)); } });
+                ActionButton("Medir leitura", false, () => { var d = new Microsoft.Win32.OpenFileDialog { CheckFileExists = true }; if (d.ShowDialog(w) == true) { string path = d.FileName; Job(() => ReadSpeed(path)); } });
                 // Scans only the folder's top level, skips reparse points and offline files, and
                 // lists the 30 largest by size.
-                ActionButton("Maiores arquivos", false, () => { using (var d = new System.Windows.Forms.FolderBrowserDialog()) if (d.ShowDialog() == System.Windows.Forms.DialogResult.OK) { string path = d.SelectedPath; Job22(() => string.Join("\n", new DirectoryInfo(path).EnumerateFiles().Where(x=>(x.Attributes&(FileAttributes.ReparsePoint|FileAttributes.Offline))==0).OrderByDescending(x=>x.Length).Take(30).Select(x=>Size(x.Length)+"    "+x.Name))); } });
+                ActionButton("Maiores arquivos", false, () => { using (var d = new System.Windows.Forms.FolderBrowserDialog()) if (d.ShowDialog() == System.Windows.Forms.DialogResult.OK) { string path = d.SelectedPath; Job(() => string.Join("\n", new DirectoryInfo(path).EnumerateFiles().Where(x=>(x.Attributes&(FileAttributes.ReparsePoint|FileAttributes.Offline))==0).OrderByDescending(x=>x.Length).Take(30).Select(x=>Size(x.Length)+"    "+x.Name))); } });
                 break;
             case 5:
                 Info("Meça em repouso e depois durante um download seu. O teste usa o gateway local. O DNS consulta www.microsoft.com e pode usar cache. O Monitor de Recursos detalha a banda por processo.", 14);
-                ActionButton("Medir conexão", false, () => Job22(Network22));
+                ActionButton("Medir conexão", false, () => Job(Network));
                 // Times a single name lookup; a cached answer brings this close to zero, as the
                 // result text states.
-                ActionButton("DNS", false, () => Job22(() => { var sw = Stopwatch.StartNew(); var ips = System.Net.Dns.GetHostAddresses("www.microsoft.com"); return ips.Length + " endereços em " + sw.ElapsedMilliseconds + " ms (inclui cache local)"; }));
+                ActionButton("DNS", false, () => Job(() => { var sw = Stopwatch.StartNew(); var ips = System.Net.Dns.GetHostAddresses("www.microsoft.com"); return ips.Length + " endereços em " + sw.ElapsedMilliseconds + " ms (inclui cache local)"; }));
                 ActionButton("Banda por processo", false, () => NativeTool("resmon.exe"));
                 break;
             case 6:
@@ -116,7 +116,7 @@ partial class App
                 // job adds fixed ready drives, flagging any below a tenth free (500 GB with 40 GB
                 // free is flagged, since 40 < 50), and up to 12 recent System events from the
                 // listed providers.
-                ActionButton("Verificar agora", false, () => { string summary = string.Join("\n", signals) + "\n" + CpuThermal.Status() + "\n" + Hardware.thermalState + "\nCPU   " + ProbeData.current.top + "\nRAM   " + ProbeData.current.mem; Job22(() => summary + "\n" + string.Join("\n", DriveInfo.GetDrives().Where(x=>x.DriveType==DriveType.Fixed && x.IsReady).Select(x=>x.Name+"   "+Size(x.AvailableFreeSpace)+(x.AvailableFreeSpace < x.TotalSize/10 ? " livres • menos de 10%. Revise os arquivos grandes." : " livres"))) + "\n" + PS22("'Últimos 7 dias • energia, disco, vídeo e hardware'\r\nGet-WinEvent -FilterHashtable @{LogName='System';Id=7,41,51,55,129,153,4101,6008,17,18;StartTime=(Get-Date).AddDays(-7)} -MaxEvents 100 -ErrorAction SilentlyContinue | Where-Object ProviderName -match 'Disk|Ntfs|WHEA|Kernel-Power|Display|storahci|stornvme|EventLog' | Select-Object -First 12 | ForEach-Object {$_.TimeCreated.ToString()+'  '+$_.ProviderName+'  '+$_.Id+'   '+$_.Message}")); });
+                ActionButton("Verificar agora", false, () => { string summary = string.Join("\n", signals) + "\n" + CpuThermal.Status() + "\n" + Hardware.thermalState + "\nCPU   " + ProbeData.current.top + "\nRAM   " + ProbeData.current.mem; Job(() => summary + "\n" + string.Join("\n", DriveInfo.GetDrives().Where(x=>x.DriveType==DriveType.Fixed && x.IsReady).Select(x=>x.Name+"   "+Size(x.AvailableFreeSpace)+(x.AvailableFreeSpace < x.TotalSize/10 ? " livres • menos de 10%. Revise os arquivos grandes." : " livres"))) + "\n" + RunPowerShell("'Últimos 7 dias • energia, disco, vídeo e hardware'\r\nGet-WinEvent -FilterHashtable @{LogName='System';Id=7,41,51,55,129,153,4101,6008,17,18;StartTime=(Get-Date).AddDays(-7)} -MaxEvents 100 -ErrorAction SilentlyContinue | Where-Object ProviderName -match 'Disk|Ntfs|WHEA|Kernel-Power|Display|storahci|stornvme|EventLog' | Select-Object -First 12 | ForEach-Object {$_.TimeCreated.ToString()+'  '+$_.ProviderName+'  '+$_.Id+'   '+$_.Message}")); });
                 break;
             default:
                 break;
@@ -128,7 +128,7 @@ partial class App
     /// reparse points, offline files and files under 8 MiB are rejected. A 200 MiB file reads 128
     /// MiB, and if that takes 0.5 s the result is 256 MiB/s.
     /// </summary>
-    static string Read22(string path)
+    static string ReadSpeed(string path)
     {
         if (path.StartsWith("\\\\") || new DriveInfo(Path.GetPathRoot(path)).DriveType != DriveType.Fixed || (File.GetAttributes(path) & (FileAttributes.ReparsePoint|FileAttributes.Offline))!=0) throw new IOException("Escolha um arquivo local disponível.");
         var b = new byte[1048576]; long n = 0;
@@ -147,9 +147,9 @@ partial class App
     /// log and keeps the newest 20, so with 20 stored the oldest is dropped; returns the active
     /// adapters followed by the log.
     /// </summary>
-    static string Network22()
+    static string Network()
     {
-        string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "   " + Nice22(game) + "   " + ProbeData.current.traffic.Replace("\n", " ");
+        string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "   " + GameTitle(game) + "   " + ProbeData.current.traffic.Replace("\n", " ");
         string file = dataFile("rede22.txt");
         var earlier = File.Exists(file) ? File.ReadAllLines(file) : new string[0];
         var lines = new[] { line + "   " + ProbeData.Connection().Replace("\n", " ") }.Concat(earlier).Take(20).ToArray();
@@ -158,25 +158,25 @@ partial class App
     }
 
     /// <summary>
-    /// async void so buttons can fire it and forget it. running22 is checked and set before the
+    /// async void so buttons can fire it and forget it. jobRunning is checked and set before the
     /// first await, so a second click while a job runs only shows a notice. Errors from work become
     /// the report text, done runs only on success, and finally always clears the flag.
     /// </summary>
-    static async void Job22(Func<string> work, Action<string> done = null)
+    static async void Job(Func<string> work, Action<string> done = null)
     {
-        if (running22) { Say("notice", "Aguarde a operação em andamento."); return; }
-        running22 = true;
-        if (report22 != null) report22.Text = "Processando sem alterar o Windows";
+        if (jobRunning) { Say("notice", "Aguarde a operação em andamento."); return; }
+        jobRunning = true;
+        if (report != null) report.Text = "Processando sem alterar o Windows";
         try {
             string result = await Task.Run(work);
-            if (report22 != null) report22.Text = result;
+            if (report != null) report.Text = result;
             if (done != null) done(result);
         } catch (Exception ex) {
-            if (report22 != null) report22.Text = ex.Message;
-        } finally { running22 = false; }
+            if (report != null) report.Text = ex.Message;
+        } finally { jobRunning = false; }
     }
 
-    static string PS22(string code)
+    static string RunPowerShell(string code)
     {
         // Any error stops the script, prints its message and exits 1; UTF-8 output matches
         // StandardOutputEncoding below.
@@ -193,7 +193,7 @@ partial class App
             // the process during WaitForExit.
             var output = p.StandardOutput.ReadToEndAsync();
             var error = p.StandardError.ReadToEndAsync();
-            // After 60 seconds without exit the process is killed and a TimeoutException reaches Job22
+            // After 60 seconds without exit the process is killed and a TimeoutException reaches Job
             // as its message.
             if (!p.WaitForExit(60000)) { try { p.Kill(); } catch { } throw new TimeoutException("A consulta demorou demais. Confira o estado antes de repetir."); }
             string text = output.Result.Trim(), errorText = error.Result;
@@ -228,7 +228,7 @@ partial class App
     /// </summary>
     private static void StartRun()
     {
-        session = new Run { title = Nice22(game), plan = Plan(Energy.Active()) };
+        session = new Run { title = GameTitle(game), plan = Plan(Energy.Active()) };
         lastSpike = null; recentPeak = null;
         Frames.Sample = OnFrames;
         trail.Clear();
@@ -236,9 +236,9 @@ partial class App
 
     private static void FinishRun()
     {
-        // Sampling is unhooked and Finish22 runs even when no session exists.
+        // Sampling is unhooked and SaveSpikes runs even when no session exists.
         Frames.Sample = null;
-        Finish22();
+        SaveSpikes();
         if (session == null) return;
         // A failed export is only logged, so the journal write below still runs.
         try {

@@ -36,15 +36,15 @@ partial class App
         if (rows.Length != 5 && rows.Length != 8) return "Ainda não há uma referência A completa.";
         var values = new List<double?[]>();
         foreach (var row in rows.Skip(2)) values.Add(Decode(row));
-        // Every decoded window must have one value per entry of labels21, or the file is rejected
+        // Every decoded window must have one value per entry of benchLabels, or the file is rejected
         // rather than misaligned.
-        if (values.Any(x => x.Length != labels21.Length)) return "Arquivo de medições inválido.";
+        if (values.Any(x => x.Length != benchLabels.Length)) return "Arquivo de medições inválido.";
         // A is the median of the first three windows and B the median of whatever follows; with 5
         // rows the B list is empty.
         var before = Median(values.Take(3).ToList()); var after = Median(values.Skip(3).ToList());
         // The delta is only computed when both medians of a row exist, otherwise null is passed
         // for it.
-        return rows[0] + "   •   " + rows[1] + "\n" + string.Join("\n", labels21.Select((l, i) => l + "     A   " + N(before[i], "") + "        B   " + N(after[i], "") + "        Δ   " + N(after[i] != null && before[i] != null ? after[i] - before[i] : null, "")));
+        return rows[0] + "   •   " + rows[1] + "\n" + string.Join("\n", benchLabels.Select((l, i) => l + "     A   " + N(before[i], "") + "        B   " + N(after[i], "") + "        Δ   " + N(after[i] != null && before[i] != null ? after[i] - before[i] : null, "")));
     }
 
     static void BenchTick()
@@ -96,7 +96,7 @@ partial class App
             rows.AddRange(rounds.Select(Encode));
             // The file is written before rendering, so the table shown always matches what is on
             // disk.
-            Ledger.Atomic(benchFile, string.Join(Environment.NewLine, rows)); resultBench = RenderBench(rows.ToArray()); TrialDone22(rows.ToArray());
+            Ledger.Atomic(benchFile, string.Join(Environment.NewLine, rows)); resultBench = RenderBench(rows.ToArray()); TrialDone(rows.ToArray());
             // CancelBench is also the normal way to end a completed series; here it receives a
             // success message.
             Ledger.Log("Benchmark", phase + " concluído"); CancelBench("Série concluída. Três janelas válidas."); if (tab == "benchmark") Page(tab);
@@ -124,7 +124,7 @@ partial class App
         Info("Picos são intervalos acima de 50 ms. Mínimo usa a menor leitura recente. 0,1% low exige pelo menos 1.000 quadros por janela. Um traço indica falta de amostra.", 13);
         // FrameStatus runs last because it writes into liveFrame, which is created at the top of
         // this method.
-        Tune22(); FrameStatus();
+        Tune(); FrameStatus();
     }
     static void FrameStatus()
     {
@@ -132,9 +132,9 @@ partial class App
         if (tab != "benchmark" || liveFrame == null) return;
         // The suggested frame cap appears only after 3000 frames with a 1% low of at least 20, and
         // it is rounded down to a multiple of 5, so a 1% low of 67.4 suggests 65 FPS.
-        liveFrame.Text = session == null ? "Aguardando jogo detectado" : Nice22(game) + "   •   PID " + target + "   •   FPS " + Fmt(lastFps) + "   •   Média " + N(session.Avg, "") + "   •   Mín. " + Fmt(session.min) + "   •   Máx. " + Fmt(session.max) + "\nPior quadro do lote  " + N(recentPeak, " ms") + "    •    1% low  " + N(session.Low, "") + "    •    0,1% low  " + N(session.Tail(1000), "") + "    •    Picos  " + session.spikes + ((session.frames >= 3000 && session.Low >= 20) ? "\nLimite inicial para testar   •   " + (Math.Floor(session.Low.Value / 5) * 5) + " FPS (1% low arredondado para baixo)" : "");
+        liveFrame.Text = session == null ? "Aguardando jogo detectado" : GameTitle(game) + "   •   PID " + target + "   •   FPS " + Fmt(lastFps) + "   •   Média " + N(session.Avg, "") + "   •   Mín. " + Fmt(session.min) + "   •   Máx. " + Fmt(session.max) + "\nPior quadro do lote  " + N(recentPeak, " ms") + "    •    1% low  " + N(session.Low, "") + "    •    0,1% low  " + N(session.Tail(1000), "") + "    •    Picos  " + session.spikes + ((session.frames >= 3000 && session.Low >= 20) ? "\nLimite inicial para testar   •   " + (Math.Floor(session.Low.Value / 5) * 5) + " FPS (1% low arredondado para baixo)" : "");
     }
-    static void Test21()
+    static void TestStats()
     {
         // Self-check: with 999 frames of 10 the 0.1% tail must stay empty, because it needs 1000
         // frames.
@@ -199,7 +199,7 @@ partial class App
         // The running series is cancelled first, because its checks depend on the game state
         // cleared below.
         if (phase != null) CancelBench("Partida encerrada. Série descartada.");
-        ReleaseOsd(); lastFps = null; EndBoost(); Resume22(); FinishRun(); Frames.Stop();
+        ReleaseOsd(); lastFps = null; EndBoost(); Resume(); FinishRun(); Frames.Stop();
         target = 0; game = "";
         // The power plan is restored only by the instance holding the mutex, and never in preview.
         if (!preview && ownsControl && !Energy.Restore()) Say("notice", "Não foi possível restaurar o plano. Verifique as opções de energia do Windows.");
@@ -253,7 +253,7 @@ partial class App
         StackPanel c = El<StackPanel>("controls");
         c.Children.Clear();
         // The generic Section is used only for tabs without a dedicated page builder below.
-        if (!Extra22(name) && !new[] { "diagnostic", "benchmark", "profiles", "recovery" }.Contains(name) && name != "home" && name != "account" && name != "history" && name != "memory" && name != "power" && name != "games" && name != "windows")
+        if (!IsExtra(name) && !new[] { "diagnostic", "benchmark", "profiles", "recovery" }.Contains(name) && name != "home" && name != "account" && name != "history" && name != "memory" && name != "power" && name != "games" && name != "windows")
             Section(name, c);
         row = new StackPanel { Orientation = Orientation.Horizontal };
         El<Button>("toggle").Content = auto ? "Automático  •  Ligado" : "Automático  •  Desligado";
@@ -271,7 +271,7 @@ partial class App
             Games();
             notice = "Remover da biblioteca não exclui arquivos. Detecção automática de Steam, Xbox e FiveM mantida.";
         }
-        else if (Extra22(name)) Open22(name);
+        else if (IsExtra(name)) OpenExtra(name);
         else if (name == "diagnostic") Diagnostics();
         else if (name == "benchmark") Benchmark();
         else if (name == "profiles") Profiles();
@@ -345,7 +345,7 @@ partial class App
             if (activeSeen != Energy.Active() || seenTarget != target) Page(tab);
             else PowerStatus();
         }
-        UpdateGames(); FollowGame(); Tick22(); OverlayState(); Priorities22(false);
+        UpdateGames(); FollowGame(); UpdateEquipment(); OverlayState(); Priorities(false);
         bool tray = w.WindowState == WindowState.Minimized && lite;
         MonitorRam();
         // Pressure uses hysteresis: with a threshold of 85 it turns on at 85% RAM and stays on
@@ -358,7 +358,7 @@ partial class App
         if (tray) return;
         Metrics();
         Say("live", !preview && !ownsControl ? "Em leitura" : pressure ? "RAM alta" : ModeText);
-        Say("hero", !preview && !ownsControl ? "Modo de leitura" : (!auto ? "Modo de leitura" : (target == 0 ? "Pronto para jogar" : Nice22(game))));
+        Say("hero", !preview && !ownsControl ? "Modo de leitura" : (!auto ? "Modo de leitura" : (target == 0 ? "Pronto para jogar" : GameTitle(game))));
         Say("hint", !preview && !ownsControl ? "A versão anterior ainda controla o jogo. A troca será automática quando ela sair." : (!auto ? "A troca automática de plano está pausada." : (target == 0 ? "O perfil será ativado ao detectar um jogo." : "Perfil de jogo em uso   •   " + Plan(Energy.Active()))));
         Say("current", "Agora   /   " + Plan(Energy.Active()));
         if (tab == "home" && Frames.blocked) Say("notice", "FPS indisponível. O PresentMon precisa de permissão para registrar desempenho no Windows.");

@@ -83,7 +83,7 @@ internal partial class App
     /// </summary>
     static void UpdateGames()
     {
-        if (gameLabel != null) gameLabel.Text = target == 0 ? "   Nenhum jogo detectado" : "   Monitorando " + Nice22(game) + "  •  PID " + target;
+        if (gameLabel != null) gameLabel.Text = target == 0 ? "   Nenhum jogo detectado" : "   Monitorando " + GameTitle(game) + "  •  PID " + target;
     }
     static void DrawPower()
     {
@@ -130,7 +130,7 @@ internal partial class App
     /// <summary>
     /// Does nothing unless the power page has created energyState.
     /// </summary>
-    static void PowerStatus() { if (energyState != null) energyState.Text = target == 0 ? (auto ? "O Windows só muda automaticamente ao detectar o jogo." : "Automação pausada. O plano de jogo está salvo.") : "Em uso por " + Nice22(game) + "   /   " + Plan(Energy.Active()); }
+    static void PowerStatus() { if (energyState != null) energyState.Text = target == 0 ? (auto ? "O Windows só muda automaticamente ao detectar o jogo." : "Automação pausada. O plano de jogo está salvo.") : "Em uso por " + GameTitle(game) + "   /   " + Plan(Energy.Active()); }
 
     /// <summary>
     /// Picks the session plan: the library entry for the profile key wins if it names a known plan,
@@ -149,7 +149,7 @@ internal partial class App
         if (preview || checking || optionalBusy) return;
         // On first gaining control, restores earlier priorities, power plan and visual effects,
         // binds the hotkey and redraws before any detection takes place.
-        if (!ownsControl) { if (!Acquire()) return; Priorities22(true); Energy.Restore(); RecoverFx(); Bind(hotkey); SyncHud(); Page(tab); }
+        if (!ownsControl) { if (!Acquire()) return; Priorities(true); Energy.Restore(); RecoverFx(); Bind(hotkey); SyncHud(); Page(tab); }
         if (!auto) return;
         int fore; GetWindowThreadProcessId(GetForegroundWindow(), out fore);
         // Skips the scan while the tracked game stays in the foreground, except for the
@@ -293,7 +293,7 @@ internal partial class App
     static void EndBoost()
     {
         // Priorities are always restored, and visual effects only when they were changed.
-        Priorities22(true);
+        Priorities(true);
         if (changedFx) RecoverFx();
         // Clears the policy index, worker bits and session counters so the next session starts
         // fresh.
@@ -349,9 +349,9 @@ internal partial class App
         rapid = value; series[0].Clear(); series[1].Clear(); lastPlot = -1000; Page(tab); Say("live", ModeText);
     }
 
-    static void Equipment22()
+    static void EquipmentPage()
     {
-        cpu22 = Block("SMART CPU   /   FREQUÊNCIA E TEMPERATURA"); gpu22 = Block("SMART GPU   /   MEMÓRIA E SENSORES");
+        cpuText = Block("SMART CPU   /   FREQUÊNCIA E TEMPERATURA"); gpuText = Block("SMART GPU   /   MEMÓRIA E SENSORES");
         // HwSchMode 2 reads as enabled and 1 as disabled; a missing value converts to an empty
         // string and shows as the driver default.
         string sched=Convert.ToString(Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\GraphicsDrivers","HwSchMode",null));
@@ -361,32 +361,32 @@ internal partial class App
         links.Children.Add(Btn("Opções gráficas padrão",delegate{SystemPage("display-advancedgraphics-default");},"#2A2B36"));
         links.Children.Add(Btn("Perfil do painel",delegate{Page("profiles");},"#2A2B36"));
         // Shows the last collected per-core text or a placeholder, then fills the CPU and GPU
-        // blocks at once through Tick22.
-        cores22=Block("POR NÚCLEO   /   GRUPO.NÚCLEO   •   TEMPO OCUPADO POR THREAD");cores22.Text=latest22==""?"Coletando…":latest22;Tick22();
+        // blocks at once through UpdateEquipment.
+        coresText=Block("POR NÚCLEO   /   GRUPO.NÚCLEO   •   TEMPO OCUPADO POR THREAD");coresText.Text=latestCores==""?"Coletando…":latestCores;UpdateEquipment();
     }
-    static void Tick22()
+    static void UpdateEquipment()
     {
         // Updates only while the equipment tab is open and the window is visible and not
         // minimized.
         if (tab != "equipment" || !w.IsVisible || w.WindowState == WindowState.Minimized) return;
-        cpu22.Text = Hardware.chip + "   •   " + N(DisplayCpu, "%") + "   •   " + Fmt(Hardware.cpuMHz) + " MHz   •   " + N(CpuThermal.Current(), " °C") + "\n" + CpuThermal.Status() + "\nCPU   /   " + ProbeData.current.top;
-        gpu22.Text = Hardware.gpu + "   •   " + N(Hardware.load, "%") + "   •   " + N(Hardware.temp, " °C") + "   •   Hotspot " + N(Hardware.hot22, " °C") + "   •   " + N(Hardware.fan22, " RPM") + "\nVRAM   " + N(Hardware.videoUsed, "") + " / " + N(Hardware.videoGB, " GB") + "   •   GPU " + Fmt(Hardware.gpuMHz) + " MHz   •   Memória " + Fmt(Hardware.vramMHz) + " MHz   •   " + Hardware.powerName + " " + N(Hardware.watts, " W") + "\n" + Hardware.thermalState;
-        // A new probe starts only when none is running and next22 has been reached.
-        if(!preview&&!collecting22&&ProbeData.Now>=next22) Refresh22();
+        cpuText.Text = Hardware.chip + "   •   " + N(DisplayCpu, "%") + "   •   " + Fmt(Hardware.cpuMHz) + " MHz   •   " + N(CpuThermal.Current(), " °C") + "\n" + CpuThermal.Status() + "\nCPU   /   " + ProbeData.current.top;
+        gpuText.Text = Hardware.gpu + "   •   " + N(Hardware.load, "%") + "   •   " + N(Hardware.temp, " °C") + "   •   Hotspot " + N(Hardware.hotspot, " °C") + "   •   " + N(Hardware.fan, " RPM") + "\nVRAM   " + N(Hardware.videoUsed, "") + " / " + N(Hardware.videoGB, " GB") + "   •   GPU " + Fmt(Hardware.gpuMHz) + " MHz   •   Memória " + Fmt(Hardware.vramMHz) + " MHz   •   " + Hardware.powerName + " " + N(Hardware.watts, " W") + "\n" + Hardware.thermalState;
+        // A new probe starts only when none is running and nextCores has been reached.
+        if(!preview&&!collectingCores&&ProbeData.Now>=nextCores) RefreshCores();
     }
-    static void Record22(List<double> times)
+    static void RecordSpikes(List<double> times)
     {
         // Frame times above 50 ms count as spikes: times {16, 70, 55} record 2 spikes with a 70 ms
         // peak. At most 300 lines are kept, and each one snapshots the current readings.
-        if (times.Count == 0 || times.Max() <= 50 || spikes22.Count >= 300) return;
-        spikes22.Add(DateTime.Now.ToString("HH:mm:ss.fff") + "   " + times.Count(x => x > 50) + " pico(s)   " + N(times.Max(), " ms") + "   CPU " + N(DisplayCpu, "%") + "   GPU " + N(Hardware.load,"%") + "   RAM " + N(DisplayRam,"%") + "   VRAM " + N(Hardware.videoUsed," GB") + "   Disco " + N(ProbeData.current.v[2],"%") + "   " + ProbeData.current.top);
+        if (times.Count == 0 || times.Max() <= 50 || spikeLog.Count >= 300) return;
+        spikeLog.Add(DateTime.Now.ToString("HH:mm:ss.fff") + "   " + times.Count(x => x > 50) + " pico(s)   " + N(times.Max(), " ms") + "   CPU " + N(DisplayCpu, "%") + "   GPU " + N(Hardware.load,"%") + "   RAM " + N(DisplayRam,"%") + "   VRAM " + N(Hardware.videoUsed," GB") + "   Disco " + N(ProbeData.current.v[2],"%") + "   " + ProbeData.current.top);
     }
-    static void Finish22()
+    static void SaveSpikes()
     {
-        trial22 = false; pending22 = false;
+        lightTrial = false; lightPending = false;
         // Writes one timestamped file only when spikes exist; a write error is logged, and the
         // list is cleared either way.
-        if (spikes22.Count > 0) try { Ledger.Atomic(dataFile("picos-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt"), Nice22(game) + "\n" + string.Join("\n", spikes22)); } catch (Exception ex) { Ledger.Log("Picos", ex.Message); }
-        spikes22.Clear();
+        if (spikeLog.Count > 0) try { Ledger.Atomic(dataFile("picos-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt"), GameTitle(game) + "\n" + string.Join("\n", spikeLog)); } catch (Exception ex) { Ledger.Log("Picos", ex.Message); }
+        spikeLog.Clear();
     }
 }

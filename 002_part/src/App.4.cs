@@ -2,9 +2,9 @@
  * Builds three app pages (light-sampling auto tuning, per-game graphics profiles and memory
  * control), runs a standalone Roblox capture check, and sets the hardware sampling pace. All of it
  * shares static state on App: phase, preview, ownsControl and target gate every action, and
- * report22 and ramStatus carry results back to the page. Graphics edits run in a fixed order:
- * Busy22 and Check22 guard the file, Patch22 and Replace22 compute the new text, the user
- * confirms, and Exchange22 swaps the file while verifying it before and after. Live and MonitorRam
+ * report and ramStatus carry results back to the page. Graphics edits run in a fixed order:
+ * GameRunning and CheckFile guard the file, Patch and ReplaceValue compute the new text, the user
+ * confirms, and SwapFile swaps the file while verifying it before and after. Live and MonitorRam
  * run on each sample; Trim is started by MonitorRam or by the button.
  */
 using System;
@@ -29,13 +29,13 @@ internal partial class App {
     /// Builds the light-mode tuning section: a button that starts benchmark B when the saved A
     /// series qualifies, and a second button that saves or reverts the 600 ms choice in modo22.txt.
     /// </summary>
-    private static void Tune22() {
+    private static void Tune() {
         Info("Auto Tuning   /   custo de monitoramento", 18);
-        Info(tune22 + " O modo leve usa 600 ms em primeiro plano e pode ocultar picos curtos. Para conservar a mudança, cada janela deve melhorar o 1% low em pelo menos 2%, sem mais picos ou queda de FPS médio acima de 1%.", 14);
+        Info(statusTune + " O modo leve usa 600 ms em primeiro plano e pode ocultar picos curtos. Para conservar a mudança, cada janela deve melhorar o 1% low em pelo menos 2%, sem mais picos ou queda de FPS médio acima de 1%.", 14);
         StackPanel row = Line();
         panel.Children.Add(row);
         row.Children.Add(Btn("Testar modo leve em B", delegate {
-            if (phase != null || saver22 || preview) return;
+            if (phase != null || lightSaved || preview) return;
             string[] b = SavedBench();
             // Needs at least five saved lines and reads rows 2 to 4 as the A series; each must
             // decode to ten values with index 3 present, otherwise A is measured again first.
@@ -43,17 +43,17 @@ internal partial class App {
             // B is only worth running when some A row has index 5 above 65 or a positive index 9;
             // otherwise the current interval is kept.
             if (!b.Skip(2).Take(3).Select(Decode).Any(x => (x[5] > 65 && x[5].HasValue) || (x[9] > 0 && x[9].HasValue))) { Say("notice", "A série A não indica pressão de CPU ou picos. Mantenha o intervalo atual."); return; }
-            // trial22 is set only when StartBench really switched phase to "B", so a refused start
+            // lightTrial is set only when StartBench really switched phase to "B", so a refused start
             // leaves the normal pace in Pace.
-            StartBench("B"); trial22 = phase == "B"; pending22 = false;
+            StartBench("B"); lightTrial = phase == "B"; lightPending = false;
         }, "#2A2B36"));
         // The keep/revert button exists only while a trial result is pending or light mode is
-        // already saved; saver22 picks its label and its action.
-        if (pending22 || saver22) row.Children.Add(Btn(saver22 ? "Voltar ao padrão" : "Manter modo leve", delegate {
-            if (phase != null || !Confirm(saver22 ? "Restaurar a frequência padrão?" : "Manter a coleta de 600 ms?")) return;
-            // The file is written before saver22 flips, so a failed write leaves the flag and the
+        // already saved; lightSaved picks its label and its action.
+        if (lightPending || lightSaved) row.Children.Add(Btn(lightSaved ? "Voltar ao padrão" : "Manter modo leve", delegate {
+            if (phase != null || !Confirm(lightSaved ? "Restaurar a frequência padrão?" : "Manter a coleta de 600 ms?")) return;
+            // The file is written before lightSaved flips, so a failed write leaves the flag and the
             // stored value in step; Page(tab) rebuilds the section with the new labels.
-            try { Ledger.Atomic(dataFile("modo22.txt"), saver22 ? "0" : "1"); saver22 = !saver22; pending22 = false; tune22 = saver22 ? "Modo leve salvo." : "Intervalo padrão restaurado."; Page(tab); }
+            try { Ledger.Atomic(dataFile("modo22.txt"), lightSaved ? "0" : "1"); lightSaved = !lightSaved; lightPending = false; statusTune = lightSaved ? "Modo leve salvo." : "Intervalo padrão restaurado."; Page(tab); }
             catch (Exception ex) { Say("notice", ex.Message); }
         }, "#2A2B36"));
     }
@@ -143,24 +143,24 @@ internal partial class App {
         }
     }
     /// <summary>
-    /// Index 0 is the Minecraft options file under roaming AppData, index 2 combines settings22[2]
-    /// with Documents, and any other index combines settings22[i] with local AppData.
+    /// Index 0 is the Minecraft options file under roaming AppData, index 2 combines settingsFiles[2]
+    /// with Documents, and any other index combines settingsFiles[i] with local AppData.
     /// </summary>
-    private static string File22(int i) {
+    private static string SettingsFile(int i) {
         if (i == 0) return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".minecraft", "options.txt");
-        return i == 2 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), settings22[i]) :
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), settings22[i]);
+        return i == 2 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), settingsFiles[i]) :
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), settingsFiles[i]);
     }
     /// <summary>
     /// Requires exactly one match, so a missing or duplicated key aborts the edit instead of
     /// changing zero or several lines. Group 1 (the prefix) and group 2 (an optional \r) are kept,
     /// and only the digits change: "renderDistance:12\r" with v=6 becomes "renderDistance:6\r".
     /// </summary>
-    private static string Replace22(string s, string pattern, int v) {
+    private static string ReplaceValue(string s, string pattern, int v) {
         if (Regex.Matches(s, pattern).Count != 1) throw new IOException("Chave ausente ou ambígua. Abra o jogo, salve as opções e confira a versão.");
         return Regex.Replace(s, pattern, m => m.Groups[1].Value + v + m.Groups[2].Value);
     }
-    private static string Patch22(int i, int p, string source) {
+    private static string Patch(int i, int p, string source) {
         // Rejects profiles outside 0–3, games outside 0–2 and text containing NUL characters
         // before any pattern runs.
         if (p < 0 || p > 3 || i < 0 || i > 2 || source.IndexOf('\0') >= 0) throw new IOException("Perfil incompatível.");
@@ -168,8 +168,8 @@ internal partial class App {
             // The profile indexes both tables: p=0 gives render distance 6 with particles 2, and
             // p=3 gives 20 with particles 0.
             int[] d = { 6, 10, 14, 20 }; int[] q = { 2, 1, 1, 0 };
-            string s = Replace22(source, "(?m)^(renderDistance:)\\d+(\\r?)$", d[p]);
-            return Replace22(s, "(?m)^(particles:)[012](\\r?)$", q[p]);
+            string s = ReplaceValue(source, "(?m)^(renderDistance:)\\d+(\\r?)$", d[p]);
+            return ReplaceValue(s, "(?m)^(particles:)[012](\\r?)$", q[p]);
         }
         if (i == 1) {
             // Matches from the header line lazily up to the next line starting with '[' or the end
@@ -180,7 +180,7 @@ internal partial class App {
             // Only the section body is patched, so keys with the same name elsewhere stay
             // untouched. For p=1, shadows and effects become 0 and view distance 2.
             foreach (string key in new[] { "ShadowQuality", "EffectsQuality", "ViewDistanceQuality" })
-                body = Replace22(body, "(?m)^(sg\\." + key + "=)[0-3](\\r?)$", key == "ViewDistanceQuality"
+                body = ReplaceValue(body, "(?m)^(sg\\." + key + "=)[0-3](\\r?)$", key == "ViewDistanceQuality"
                     ? new[] { 0, 2, 2, 3 }[p] : new[] { 0, 0, 1, 3 }[p]);
             // Splices the edited body back in, so every byte outside the section is kept exactly.
             return source.Substring(0, section.Index) + body + source.Substring(section.Index + section.Length);
@@ -193,7 +193,7 @@ internal partial class App {
         foreach (string key in new[] { "ShadowQuality", "ReflectionQuality" }) {
             if (xml.SelectSingleNode("/Settings/graphics/" + key + "/@value") == null) throw new IOException("Formato GTA V não reconhecido.");
             // Shadows and reflections get 0, 0, 1 or 2 for profiles 0 to 3.
-            source = Replace22(source, "(<" + key + "\\s+value=\")[0-3](\"\\s*/>)", new[] { 0, 0, 1, 2 }[p]);
+            source = ReplaceValue(source, "(<" + key + "\\s+value=\")[0-3](\"\\s*/>)", new[] { 0, 0, 1, 2 }[p]);
         }
         return source;
     }
@@ -201,7 +201,7 @@ internal partial class App {
     /// Accepts only an existing file of at most 2 MiB that is not read-only, offline or a reparse
     /// point, and rejects the whole path if any ancestor directory is a reparse point.
     /// </summary>
-    private static void Check22(string path) {
+    private static void CheckFile(string path) {
         FileInfo info = new FileInfo(path);
         if (!info.Exists || info.Length > 2097152 || (info.Attributes & (FileAttributes.ReadOnly | FileAttributes.ReparsePoint | FileAttributes.Offline)) != 0)
             throw new IOException("Arquivo ausente, protegido ou incompatível.");
@@ -214,7 +214,7 @@ internal partial class App {
     /// result back confirms the write; the finally removes the temp file if Replace did not consume
     /// it.
     /// </summary>
-    private static void Exchange22(string path, byte[] old, byte[] next, string backup) {
+    private static void SwapFile(string path, byte[] old, byte[] next, string backup) {
         string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try {
             File.WriteAllBytes(temp, next);
@@ -227,7 +227,7 @@ internal partial class App {
     /// Returns true at the first running process that matches game i; using disposes each Process,
     /// including on the early return.
     /// </summary>
-    private static bool Busy22(int i) {
+    private static bool GameRunning(int i) {
         foreach (Process p in Process.GetProcesses()) using (p) {
             string n = p.ProcessName.ToLowerInvariant();
             if (i == 0 && (n == "javaw" || n == "java")) return true;
@@ -239,19 +239,19 @@ internal partial class App {
     /// <summary>
     /// Applies profile p to game i, or with undo restores the backup. Two sidecar files follow the
     /// edit: .forjados-original is the pre-edit copy made by File.Replace, and .forjados-aplicado
-    /// holds the bytes that were written. Every error ends up as text in report22.
+    /// holds the bytes that were written. Every error ends up as text in report.
     /// </summary>
-    private static void Modify22(int i, int p, bool undo) {
+    private static void Modify(int i, int p, bool undo) {
         try {
             // && binds tighter than ||, so this is i>2 || (p>3 && !undo); an out-of-range p is
             // ignored when restoring.
             if (i > 2 || p > 3 && !undo) throw new IOException("Use o menu do jogo para este perfil.");
-            if (preview || !ownsControl || target != 0 || Busy22(i))
+            if (preview || !ownsControl || target != 0 || GameRunning(i))
                 throw new IOException("Feche o jogo e use a instância ativa para editar um formato compatível.");
-            string path = File22(i); Check22(path); string backup = path + ".forjados-original", applied = path + ".forjados-aplicado";
+            string path = SettingsFile(i); CheckFile(path); string backup = path + ".forjados-original", applied = path + ".forjados-aplicado";
             byte[] old = File.ReadAllBytes(path), next;
             if (undo) {
-                Check22(backup); Check22(applied);
+                CheckFile(backup); CheckFile(applied);
                 // Restores only while the file still equals the applied marker, so changes made by
                 // the game or the user are never overwritten.
                 if (!File.ReadAllBytes(applied).SequenceEqual(old)) throw new IOException("Houve alteração externa. Preserve os arquivos e revise o backup ao lado do original.");
@@ -265,37 +265,37 @@ internal partial class App {
                 var utf = new UTF8Encoding(false, true);
                 string text = utf.GetString(old);
                 bool bom = text.StartsWith("\uFEFF");
-                next = utf.GetBytes((bom ? "\uFEFF" : "") + Patch22(i, p, bom ? text.Substring(1) : text));
+                next = utf.GetBytes((bom ? "\uFEFF" : "") + Patch(i, p, bom ? text.Substring(1) : text));
             }
             // Identical bytes mean nothing to swap, so no dialog, backup or marker is created.
-            if (old.SequenceEqual(next)) { report22.Text = "O arquivo já contém os valores escolhidos."; return; }
-            string diff = utfDiff22(old, next);
+            if (old.SequenceEqual(next)) { report.Text = "O arquivo já contém os valores escolhidos."; return; }
+            string diff = Diff(old, next);
             // No is the default button, so dismissing the dialog never writes.
-            if (MessageBox.Show(w, (undo ? "Restaurar " : "Aplicar ") + games22[i] + "?\n" + path + "\n" + diff + "\nO backup fica ao lado do arquivo. Confira a sincronização em nuvem.",
+            if (MessageBox.Show(w, (undo ? "Restaurar " : "Aplicar ") + graphicsGames[i] + "?\n" + path + "\n" + diff + "\nO backup fica ao lado do arquivo. Confira a sincronização em nuvem.",
                     "Perfil gráfico", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes) return;
             // Checks again because the game may have started while the dialog was open.
-            if (Busy22(i)) throw new IOException("Jogo ativo.");
+            if (GameRunning(i)) throw new IOException("Jogo ativo.");
             if (!undo) {
                 // CreateNew fails if a marker exists; writing it before the swap gives a later
                 // undo the bytes to compare against.
                 using (var marker = new FileStream(applied, FileMode.CreateNew, FileAccess.Write)) marker.Write(next, 0, next.Length);
                 // On failure the marker is removed only when no backup was produced; if a backup
                 // exists, both stay so that undo still works.
-                try { Exchange22(path, old, next, backup); }
+                try { SwapFile(path, old, next, backup); }
                 catch { if (!File.Exists(backup)) File.Delete(applied); throw; }
             } else {
                 // Preserve the original if verification fails before both markers are removed.
-                Exchange22(path, old, next, null); File.Delete(applied); File.Delete(backup);
+                SwapFile(path, old, next, null); File.Delete(applied); File.Delete(backup);
             }
-            report22.Text = undo ? "Original restaurado." : "Gravação verificada. Teste a mesma cena no Benchmark.";
-            Ledger.Log("Config", games22[i] + " " + report22.Text);
-        } catch (Exception ex) { report22.Text = ex.Message; }
+            report.Text = undo ? "Original restaurado." : "Gravação verificada. Teste a mesma cena no Benchmark.";
+            Ledger.Log("Config", graphicsGames[i] + " " + report.Text);
+        } catch (Exception ex) { report.Text = ex.Message; }
     }
     /// <summary>
     /// Pairs lines by position and lists up to four changed pairs as "old → new"; Zip drops lines
     /// past the end of the shorter text.
     /// </summary>
-    private static string utfDiff22(byte[] a, byte[] b) {
+    private static string Diff(byte[] a, byte[] b) {
         var changes = Encoding.UTF8.GetString(a).Split('\n').Zip(Encoding.UTF8.GetString(b).Split('\n'),
             (x, y) => x == y ? "" : x.Trim() + " → " + y.Trim()).Where(x => x != "").Take(4);
         return string.Join("\n", changes);
@@ -305,13 +305,13 @@ internal partial class App {
     /// file status for indexes 0–2 or a menu hint for later ones, plus the hint for the selected
     /// profile.
     /// </summary>
-    private static void Game22() {
+    private static void GraphicsPage() {
         Info("Escolha um jogo e um perfil. A edição direta exige arquivo local reconhecido, jogo fechado e confirmação das diferenças. Para os demais jogos, use as recomendações no menu do próprio jogo.", 14);
         StackPanel row = Line(); panel.Children.Add(row);
-        ComboBox games = new ComboBox { ItemsSource = games22, SelectedIndex = 0, Width = 220, Height = 34 };
-        ComboBox presets = new ComboBox { ItemsSource = presets22, SelectedIndex = 0, Width = 220, Height = 34 };
+        ComboBox games = new ComboBox { ItemsSource = graphicsGames, SelectedIndex = 0, Width = 220, Height = 34 };
+        ComboBox presets = new ComboBox { ItemsSource = graphicsPresets, SelectedIndex = 0, Width = 220, Height = 34 };
         row.Children.Add(games); row.Children.Add(presets);
-        report22 = Block("COMPATIBILIDADE   /   GRÁFICOS");
+        report = Block("COMPATIBILIDADE   /   GRÁFICOS");
         var notes = Field(panel, "Preferência pessoal por jogo • anote qualidade, resolução e limite", "", 150, 540);
         Action refresh = delegate {
             int i = games.SelectedIndex;
@@ -319,22 +319,22 @@ internal partial class App {
                 string pf = dataFile("preferencia22-" + i + ".txt"); notes.Text = File.Exists(pf) ? File.ReadAllText(pf) : "";
                 // Indexes 3 and up map to the menu-hint array at i-3; only 0–2 have an editable
                 // file.
-                report22.Text = (i < 3 ? (File.Exists(File22(i)) ? "Localizado   •   " : "Não encontrado   •   ") + File22(i)
+                report.Text = (i < 3 ? (File.Exists(SettingsFile(i)) ? "Localizado   •   " : "Não encontrado   •   ") + SettingsFile(i)
                     : "Configuração pelo menu do jogo   •   " + new[] { "Gráficos do GTA em FiveM", "Qualidade gráfica manual", "Qualidade dos materiais", "Vídeo avançado", "Qualidade e memória de vídeo" }[i - 3]) + "\n" +
                     new[] { "Reduza sombras, efeitos e distância de renderização.", "Reduza efeitos e preserve a distância de visão.",
                         "Use qualidade média e revise os tempos de quadro.", "Eleve detalhes gradualmente e confira a VRAM.", "Salve sua preferência e aplique os valores dentro do jogo." }[presets.SelectedIndex];
-            } catch (Exception ex) { report22.Text = ex.Message; }
+            } catch (Exception ex) { report.Text = ex.Message; }
         };
         refresh();
         games.SelectionChanged += delegate { refresh(); };
         presets.SelectionChanged += delegate { refresh(); };
         ActionButton("Salvar preferência", false, delegate {
-            try { Ledger.Atomic(dataFile("preferencia22-" + games.SelectedIndex + ".txt"), notes.Text); report22.Text = "Anotação salva localmente."; }
-            catch (Exception ex) { report22.Text = ex.Message; }
+            try { Ledger.Atomic(dataFile("preferencia22-" + games.SelectedIndex + ".txt"), notes.Text); report.Text = "Anotação salva localmente."; }
+            catch (Exception ex) { report.Text = ex.Message; }
         });
-        ActionButton("Revisar e aplicar", false, delegate { Modify22(games.SelectedIndex, presets.SelectedIndex, false); });
+        ActionButton("Revisar e aplicar", false, delegate { Modify(games.SelectedIndex, presets.SelectedIndex, false); });
         // Restore always passes profile 0 with undo, because the backup decides the content.
-        ActionButton("Restaurar arquivo", false, delegate { Modify22(games.SelectedIndex, 0, true); });
+        ActionButton("Restaurar arquivo", false, delegate { Modify(games.SelectedIndex, 0, true); });
         ActionButton("GPU por aplicativo", false, delegate { SystemPage("display-advancedgraphics"); });
     }
     /// <summary>
@@ -343,7 +343,7 @@ internal partial class App {
     /// it is 600 in trial or light mode, 400 when thrifty, and otherwise 200.
     /// </summary>
     private static void Pace() {
-        int v = ((w.WindowState == WindowState.Minimized || !w.IsVisible) && !overlayEnabled && !preview) ? target == 0 ? 1000 : trial22 || saver22 ? 600 : 400 : trial22 || saver22 ? 600 : thrifty ? 400 : 200;
+        int v = ((w.WindowState == WindowState.Minimized || !w.IsVisible) && !overlayEnabled && !preview) ? target == 0 ? 1000 : lightTrial || lightSaved ? 600 : 400 : lightTrial || lightSaved ? 600 : thrifty ? 400 : 200;
         Hardware.interval = v;
     }
     /// <summary>

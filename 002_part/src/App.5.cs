@@ -113,7 +113,7 @@ partial class App
     /// </summary>
     static double HudOpacity(int gamePid, int foreground, bool external)
     {
-        return external || (gamePid != 0 && gamePid != foreground) ? 0 : alpha22 / 100.0;
+        return external || (gamePid != 0 && gamePid != foreground) ? 0 : hudAlpha / 100.0;
     }
     /// <summary>
     /// Publishes only when every gate holds: this instance owns control, RTSS is present, a game is
@@ -147,13 +147,13 @@ partial class App
     /// <summary>
     /// Tests bit `i` of the twelve-bit metric mask; for example, mask 5 shows metrics 0 and 2.
     /// </summary>
-    static bool See22(int i) { return (mask22 & (1 << i)) != 0; }
-    static void LoadOverlay22()
+    static bool Shows(int i) { return (metricMask & (1 << i)) != 0; }
+    static void LoadOverlay()
     {
         // Expects exactly five integer lines: mask 1–4095, scale 75–135, opacity 45–100, corner
         // 0–3 and color 0–3. If any value is out of range, the whole file is ignored. A missing
         // file or a parse error is swallowed too, so the current values stay.
-        try { if (preview) return; int[] v = File.ReadAllLines(dataFile("overlay22.txt")).Select(int.Parse).ToArray(); if (v.Length == 5 && v[0] > 0 && v[0] <= 4095 && v[1] >= 75 && v[1] <= 135 && v[2] >= 45 && v[2] <= 100 && v[3] >= 0 && v[3] < 4 && v[4] >= 0 && v[4] < 4) { mask22 = v[0]; scale22 = v[1]; alpha22 = v[2]; corner22 = v[3]; color22 = v[4]; } } catch { }
+        try { if (preview) return; int[] v = File.ReadAllLines(dataFile("overlay22.txt")).Select(int.Parse).ToArray(); if (v.Length == 5 && v[0] > 0 && v[0] <= 4095 && v[1] >= 75 && v[1] <= 135 && v[2] >= 45 && v[2] <= 100 && v[3] >= 0 && v[3] < 4 && v[4] >= 0 && v[4] < 4) { metricMask = v[0]; hudScale = v[1]; hudAlpha = v[2]; hudCorner = v[3]; hudColor = v[4]; } } catch { }
     }
     /// <summary>
     /// Text is created white and then recolored with the theme key, so `ink` names a theme color,
@@ -171,7 +171,7 @@ partial class App
     /// only local copies. Each control adds a redraw action to `draws`, and `draw` runs them all
     /// after any change. Nothing takes effect until Save.
     /// </summary>
-    static void Overlay22()
+    static void OverlayPage()
     {
         StackPanel root = new StackPanel { Tag = "theme" };
         panel.Children.Add(root);
@@ -188,7 +188,7 @@ partial class App
 
         // Working copies of the saved settings. Editing them leaves the running overlay untouched
         // until Save assigns them back.
-        int next = mask22, corner = corner22, tone = color22; bool small = compact; string shortcut = hotkey;
+        int next = metricMask, corner = hudCorner, tone = hudColor; bool small = compact; string shortcut = hotkey;
         string[] names = { "FPS e média", "1% low", "0,1% low", "Frametime", "Temperatura da CPU", "Temperatura da GPU", "Uso da CPU", "Uso da GPU", "Memória RAM", "Memória de vídeo", "Frequências", "Potência da GPU" };
         UniformGrid board = new UniformGrid { Columns = 3 };
         root.Children.Add(board);
@@ -261,13 +261,13 @@ partial class App
             scale.Children.Add(s);
             return s;
         };
-        Slider size = slider("Tamanho", 75, 135, scale22), alpha = slider("Opacidade", 45, 100, alpha22);
+        Slider size = slider("Tamanho", 75, 135, hudScale), alpha = slider("Opacidade", 45, 100, hudAlpha);
         StackPanel pos = new StackPanel();
         bottom.Children.Add(OCard(pos));
         OTitle(pos, "\uE8A9", "Posição na tela", "Blue");
         UniformGrid cells = new UniformGrid { Columns = 2, Margin = new Thickness(0, 2, 0, 4) };
         pos.Children.Add(cells);
-        // The index doubles as the corner code used by `Place22`: bit 0 selects right and bit 1
+        // The index doubles as the corner code used by `Place`: bit 0 selects right and bit 1
         // selects bottom.
         string[] words = { "↖   Esquerda", "Direita   ↗", "↙   Esquerda", "Direita   ↘" };
         for (int i = 0; i < 4; i++)
@@ -285,7 +285,7 @@ partial class App
         for (int i = 0; i < 4; i++)
         {
             int index = i;
-            Ellipse e = new Ellipse { Fill = Color(colors22[i]), Width = 17, Height = 17, Stroke = Ink("Edge"), StrokeThickness = .6 };
+            Ellipse e = new Ellipse { Fill = Color(fpsColors[i]), Width = 17, Height = 17, Stroke = Ink("Edge"), StrokeThickness = .6 };
             Border ring = new Border { Child = e, CornerRadius = new CornerRadius(14), BorderThickness = new Thickness(1.5), Padding = new Thickness(3) };
             Button b = OButton("", () => { tone = index; draw(); });
             b.Content = ring;
@@ -342,7 +342,7 @@ partial class App
                 if (shortcut != hotkey && !Bind(shortcut)) { Say("notice", bindStatus); return; }
                 Ledger.Atomic(dataFile("overlay22.txt"), string.Join("\n", new[] { next, (int)size.Value, (int)alpha.Value, corner, tone }));
 
-                mask22 = next; scale22 = (int)size.Value; alpha22 = (int)alpha.Value; corner22 = corner; color22 = tone; compact = small;
+                metricMask = next; hudScale = (int)size.Value; hudAlpha = (int)alpha.Value; hudCorner = corner; hudColor = tone; compact = small;
                 SaveOpts(); SaveExtras(); SyncHud();
                 Say("notice", "Overlay salvo.   •   " + bindStatus);
             }
@@ -377,7 +377,7 @@ partial class App
     static void OverlayState()
     {
         if (tab != "overlayPro" || overlayInfo == null) return;
-        overlayInfo.Text = (target == 0 ? "Aguardando jogo   •   Use janela sem bordas se necessário." : Nice22(game) + "   •   " + Frames.state)
+        overlayInfo.Text = (target == 0 ? "Aguardando jogo   •   Use janela sem bordas se necessário." : GameTitle(game) + "   •   " + Frames.state)
             + "\nCPU   •   " + CpuThermal.Status();
     }
     /// <summary>
@@ -386,24 +386,24 @@ partial class App
     /// transform is used. `Math.Max` keeps the hud from starting left of or above the area when it
     /// is larger than the area.
     /// </summary>
-    static void Place22(System.Drawing.Rectangle area, out int x, out int y)
+    static void Place(System.Drawing.Rectangle area, out int x, out int y)
     {
         PresentationSource source = PresentationSource.FromVisual(hud); System.Windows.Media.Matrix dpi = source == null ? System.Windows.Media.Matrix.Identity : source.CompositionTarget.TransformToDevice;
-        x = (corner22 & 1) == 0 ? area.Left + 18 : Math.Max(area.Left, area.Right - 18 - (int)(hud.ActualWidth * dpi.M11));
-        y = (corner22 & 2) == 0 ? area.Top + 18 : Math.Max(area.Top, area.Bottom - 18 - (int)(hud.ActualHeight * dpi.M22));
+        x = (hudCorner & 1) == 0 ? area.Left + 18 : Math.Max(area.Left, area.Right - 18 - (int)(hud.ActualWidth * dpi.M11));
+        y = (hudCorner & 2) == 0 ? area.Top + 18 : Math.Max(area.Top, area.Bottom - 18 - (int)(hud.ActualHeight * dpi.M22));
     }
-    static void Metrics22(double? fps)
+    static void HudMetrics(double? fps)
     {
         // The temperature line holds GPU temperature (bit 5) and GPU use (bit 7).
-        tempLine.Text = (See22(5) ? Fmt(Hardware.temp) + " °C   " : "") + (See22(7) ? Fmt(Hardware.load) + " %" : "");
-        cpuLine.Text = (See22(6) ? "CPU  " + Fmt(DisplayCpu) + " %    " : "") + (See22(4) ? Fmt(CpuThermal.Current()) + " °C    " : "") + (See22(10) ? Fmt(Hardware.cpuMHz) + " MHz" : "");
+        tempLine.Text = (Shows(5) ? Fmt(Hardware.temp) + " °C   " : "") + (Shows(7) ? Fmt(Hardware.load) + " %" : "");
+        cpuLine.Text = (Shows(6) ? "CPU  " + Fmt(DisplayCpu) + " %    " : "") + (Shows(4) ? Fmt(CpuThermal.Current()) + " °C    " : "") + (Shows(10) ? Fmt(Hardware.cpuMHz) + " MHz" : "");
         // With frequencies off (bit 10), the video line keeps only the text before the first '•'
         // and the RAM line keeps its first two '•'-separated parts.
-        if (!See22(10)) { videoLine.Text = videoLine.Text.Split('•')[0]; ramLine.Text = string.Join(" • ", ramLine.Text.Split('•').Take(2)); }
+        if (!Shows(10)) { videoLine.Text = videoLine.Text.Split('•')[0]; ramLine.Text = string.Join(" • ", ramLine.Text.Split('•').Take(2)); }
         // Frametime is 1000 / fps, so 125 fps shows 8 ms. A null or zero fps shows no value, which
         // avoids dividing by zero.
-        extras22.Text = (!See22(2) ? "" : "0,1% LOW   " + Fmt(session == null ? (double?)null : session.Tail(1000)) + "    ") + (!See22(3) ? "" : "QUADRO   " + N(fps == null || fps <= 0 ? (double?)null : (double?)(1000 / fps), " ms"));
-        rate.Foreground = Color(colors22[color22]);
+        extraLine.Text = (!Shows(2) ? "" : "0,1% LOW   " + Fmt(session == null ? (double?)null : session.Tail(1000)) + "    ") + (!Shows(3) ? "" : "QUADRO   " + N(fps == null || fps <= 0 ? (double?)null : (double?)(1000 / fps), " ms"));
+        rate.Foreground = Color(fpsColors[hudColor]);
     }
     static string manualFile { get { return dataFile("plano-manual.bak"); } }
     /// <summary>

@@ -39,8 +39,8 @@ partial class App
     static bool Startup()
     {
         // A missing run key counts as off. Otherwise the stored command must equal launch exactly,
-        // so moving the EXE makes this false unless Delayed22 reports true.
-        using(RegistryKey k=Registry.CurrentUser.OpenSubKey(runKey)) return k!=null && (launch.Equals(k.GetValue("ForjadosPerformance")) || Delayed22());
+        // so moving the EXE makes this false unless Delayed reports true.
+        using(RegistryKey k=Registry.CurrentUser.OpenSubKey(runKey)) return k!=null && (launch.Equals(k.GetValue("ForjadosPerformance")) || Delayed());
     }
     static void ToggleStart()
     {
@@ -116,19 +116,19 @@ partial class App
             fps.Text="FPS   /   "+goal+" alvo";
             p.Children.Add(titleLine);
         }
-        extras22=Label("",13,"#D5DFEA",true);
-        p.Children.Add(extras22);
-        // Each See22 index switches one group of rows. Collapsed rows take no space, so the panel
+        extraLine=Label("",13,"#D5DFEA",true);
+        p.Children.Add(extraLine);
+        // Each Shows index switches one group of rows. Collapsed rows take no space, so the panel
         // height, which follows its content, shrinks to match.
         Action<UIElement,bool> See=(obj,on)=>obj.Visibility=on?Visibility.Visible:Visibility.Collapsed;
-        See(tempLine,See22(5)||See22(7)); See(powerLine,See22(11)); See(gpuClock,See22(10));
-        See(videoLine,See22(9)); See(cpuLine,See22(6)||See22(4)||See22(10)); See(ramLine,See22(8)); See(m,See22(0));
+        See(tempLine,Shows(5)||Shows(7)); See(powerLine,Shows(11)); See(gpuClock,Shows(10));
+        See(videoLine,Shows(9)); See(cpuLine,Shows(6)||Shows(4)||Shows(10)); See(ramLine,Shows(8)); See(m,Shows(0));
         // The average, minimum and maximum boxes share flag 0 with the FPS row, and only the 1%
         // low box has its own flag 1.
-        for(int i=0;i<4;i++) See(s.Children[i],See22(i==3?1:0));See(extras22,See22(2)||See22(3));
+        for(int i=0;i<4;i++) See(s.Children[i],Shows(i==3?1:0));See(extraLine,Shows(2)||Shows(3));
         // Scale is a percentage, for example 125 gives a window width of 442.5 and a 1.25 layout
         // scale. Opacity is also a percentage out of 100.
-        hud.Opacity=alpha22/100.0; hud.Width=354*scale22/100.0; hudFrame.LayoutTransform=new ScaleTransform(scale22/100.0,scale22/100.0);
+        hud.Opacity=hudAlpha/100.0; hud.Width=354*hudScale/100.0; hudFrame.LayoutTransform=new ScaleTransform(hudScale/100.0,hudScale/100.0);
         // Fills every label right away, so a new overlay shows dashes and placeholders rather than
         // empty text.
         UpdateRun(null);
@@ -151,10 +151,10 @@ partial class App
         rate.Foreground=Color(fps!=null && fps>=goal?"#4AE0AC":accent);
         avgLine.Text=Fmt(session==null?(double?)null:session.Avg); lowLine.Text=Fmt(session==null?(double?)null:session.min);
         highLine.Text=Fmt(session==null?(double?)null:session.max); oneLine.Text=Fmt(session==null?(double?)null:session.Low);
-        Metrics22(fps);
+        HudMetrics(fps);
         // Status priority: no target process, then a blocked ETW session, then the frame source's
         // own state while there is no FPS, and only then the game name.
-        titleLine.Text=(target==0?"Aguardando jogo":Frames.blocked?"Sem permissão ETW":!fps.HasValue?Frames.state:Nice22(game))+"     /     Meta "+goal+" FPS";
+        titleLine.Text=(target==0?"Aguardando jogo":Frames.blocked?"Sem permissão ETW":!fps.HasValue?Frames.state:GameTitle(game))+"     /     Meta "+goal+" FPS";
         // Only fresh samples extend the trail, which keeps the last 36; at 4 px apart that is 140
         // px, inside the 147 px canvas.
         if(fps!=null && Frames.fresh) { trail.Add(fps.Value); if(trail.Count>36) trail.RemoveAt(0); }

@@ -86,21 +86,21 @@ partial class App
         }
     }
 
-    static async void Run22(Func<string> work, Action<string> done)
+    static async void ChangeJob(Func<string> work, Action<string> done)
     {
-        if (preview || running22 || resuming22 || !ownsControl) { Say("notice", "Aguarde a conclusão ou o controle do painel."); return; }
-        // r pins the report block current at the start. If report22 is replaced meanwhile, the
+        if (preview || jobRunning || resuming || !ownsControl) { Say("notice", "Aguarde a conclusão ou o controle do painel."); return; }
+        // r pins the report block current at the start. If report is replaced meanwhile, the
         // result still goes to r and is also shown in a message box.
-        running22 = true; var r = report22; r.Text = "Processando…";
+        jobRunning = true; var r = report; r.Text = "Processando…";
         try
         {
             string s = await System.Threading.Tasks.Task.Run(work);
             r.Text = string.IsNullOrWhiteSpace(s) ? "Sem resultados disponíveis." : s;
             // done gets the raw result, even when it is empty, and not the placeholder text.
             if (done != null) done(s);
-            if (r != report22) MessageBox.Show(w, r.Text, "Forjados");
+            if (r != report) MessageBox.Show(w, r.Text, "Forjados");
         }
-        catch (Exception ex) { r.Text = "Operação interrompida • " + ex.Message; Ledger.Log("Ferramentas", ex.GetType().Name); if (r != report22) MessageBox.Show(w, r.Text); }
-        finally { running22 = false; }
+        catch (Exception ex) { r.Text = "Operação interrompida • " + ex.Message; Ledger.Log("Ferramentas", ex.GetType().Name); if (r != report) MessageBox.Show(w, r.Text); }
+        finally { jobRunning = false; }
     }
 }

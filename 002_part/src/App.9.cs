@@ -51,10 +51,10 @@ partial class App
             if (!first) { signal.Set(); return 0; }
             Acquire();
         }
-        Energy.Init(); LoadSettings(); LoadTheme(); LoadOverlay22();
+        Energy.Init(); LoadSettings(); LoadTheme(); LoadOverlay();
         // Like DetectGame on gaining control: priorities and animations an earlier run left changed
         // go back (Energy.Init already restored its plan).
-        if (ownsControl) { Priorities22(true); RecoverFx(); }
+        if (ownsControl) { Priorities(true); RecoverFx(); }
         Application app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         LoadWindow(); panel = El<StackPanel>("controls");
         Hardware.Init(); if (Hardware.amd) El<System.Windows.Shapes.Path>("mark2").Data = El<System.Windows.Shapes.Path>("mark0").Data;
@@ -121,7 +121,7 @@ partial class App
     {
         Energy.dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ForjadosPerformance", "Teste");
         Directory.CreateDirectory(Energy.dir); preview = true;
-        try { Test21(); CpuWindow.Check(); Osd.Verify(); LoadWindow(); ApplyTheme(); SelfCheck(); return 0; }
+        try { TestStats(); CpuWindow.Check(); Osd.Verify(); LoadWindow(); ApplyTheme(); SelfCheck(); return 0; }
         catch (Exception ex) { File.WriteAllText(Path.Combine(Energy.dir, "falha.txt"), ex.ToString()); return 1; }
     }
 }

@@ -55,47 +55,42 @@ internal partial class App
     static Mutex control;
     public static bool ownsControl;
     static bool preview;
-    static string cfg,initial;
+    static string cfg;
     static int target;
     static Guid selected;
     static StackPanel row;
-    static bool pressure,trayCheck;
+    static bool pressure;
     static EventWaitHandle signal;
     static RegisteredWaitHandle listener;
     static DispatcherTimer timer;
-    static string remote22,secret22;
-    static bool resume22,resuming22;
-    static int load22;
+    static bool resume,resuming;
     static bool lightGame,reduceFx;
     static Guid activeSeen;
     static TextBlock gameLabel,energyState;
     static IntPtr hookHwnd;
     static bool changedFx,changedPriority,rapid;
     static ProcessPriorityClass oldPriority;
-    static TextBlock cpu22,gpu22,cores22;
-    static bool collecting22;
-    static long next22;
-    static bool trial22,saver22,pending22,gameProbe;
+    static TextBlock cpuText,gpuText,coresText;
+    static bool collectingCores;
+    static long nextCores;
+    static bool lightTrial,lightSaved,lightPending,gameProbe;
     static long prevSample;
     static int pdhCount,gpuCount;
     static TextBlock ramNow,cacheNow,commitNow,ramStatus;
     static bool optionalBusy;
     static bool rtss,published;
     static TextBlock osdLabel;
-    static int corner22,color22;
-    static TextBlock extras22,overlayInfo;
+    static int hudCorner,hudColor;
+    static TextBlock extraLine,overlayInfo;
     static int hotCount;
     static bool backedOff,thrifty;
     static double? lastFps;
     static bool checking;
     static long checkFrames;
     static Window probeWindow;
-    static int updates;
-    static Rect oldRect;
-    static bool large;
-    static int section22;
-    static TextBlock report22;
-    static bool running22;
+    static int labSection;
+    static TextBlock report;
+    static bool jobRunning;
     static Run session;
     static TextBlock gpuClock,videoLine,ramLine,cpuLine;
     static Window hud;
@@ -251,7 +246,7 @@ internal partial class App
     /// </summary>
     static void CancelBench(string why)
     {
-        trial22=false;capture=null;
+        lightTrial=false;capture=null;
         phase=null;rounds.Clear();statusBench=why;
         if(benchLine!=null)benchLine.Text=why;
     }
@@ -286,7 +281,7 @@ internal partial class App
         // B runs only against a saved reference with at least five lines whose first two lines
         // match the current game and scene label exactly.
         if(side=="B" && (recovered.Length<5 || recovered[0]!=subject || recovered[1]!=scenario)){Say("notice","Use o mesmo jogo e a mesma identificação da referência A.");return;}
-        pending22=false;
+        lightPending=false;
         // Resetting focusStart to 0 restarts the 5 s in-focus wait, and clearing rounds discards
         // any earlier windows.
         phase=side;runIndex=1;focusStart=0;rounds.Clear();
@@ -294,13 +289,13 @@ internal partial class App
     }
 
     /// <summary>
-    /// Each batch goes to Record22, to the session, and to the capture run while one is active;
+    /// Each batch goes to RecordSpikes, to the session, and to the capture run while one is active;
     /// with no session the batch is dropped entirely.
     /// </summary>
     static void OnFrames(List<double> times)
     {
         if(session==null)return;
-        Record22(times);
+        RecordSpikes(times);
         session.Add(times);
         if(capture!=null)capture.run.Add(times);
         if(times.Count>0)
@@ -319,7 +314,7 @@ internal partial class App
     /// </summary>
     static double?[] Median(List<double?[]> data)
     {
-        return Enumerable.Range(0,labels21.Length).Select(i=>
+        return Enumerable.Range(0,benchLabels.Length).Select(i=>
         {
             double?[] sorted=data.Select(x=>x[i]).Where(x=>x.HasValue).OrderBy(x=>x).ToArray();
             return sorted.Length==3?sorted[1]:(double?)null;

@@ -5,7 +5,7 @@
  * Start then runs a loop in which a Snapshot reads every source into its own fields, and a shallow
  * copy of it is queued to the dispatcher. On the UI thread, Apply copies those fields into the
  * statics and the render callback runs. Close signals the loop, which releases the PDH query and
- * the driver handles on the worker thread. Cores22 and Meter open their own PDH queries, separate
+ * the driver handles on the worker thread. Cores and Meter open their own PDH queries, separate
  * from that loop.
  */
 using System;
@@ -56,7 +56,7 @@ internal class Hardware {
     [DllImport("kernel32.dll")] private static extern bool GetSystemTimes(out long idle, out long kernel, out long user);
     [DllImport("psapi.dll")] private static extern bool EmptyWorkingSet(IntPtr handle);
     public static double stableCpu, windowsRam;
-    public static double? hot22, fan22;
+    public static double? hotspot, fan;
 
     /// <summary>
     /// Reads every instance of a wildcard PDH counter as a double, keyed by instance name. The
@@ -65,18 +65,18 @@ internal class Hardware {
     /// the bytes it allocated. It keeps only rows with a name, a status of 0 or 1 and a
     /// non-negative value. A repeated name keeps the last row.
     /// </summary>
-    private static Dictionary<string, double> Array22(IntPtr counter) {
+    private static Dictionary<string, double> CounterArray(IntPtr counter) {
         var result = new Dictionary<string, double>();
         uint bytes = 0, count;
         PdhGetFormattedCounterArrayW(counter, 0x200, ref bytes, out count, IntPtr.Zero);
         if (bytes == 0 || bytes > 4 * 1024 * 1024) return result;
         IntPtr buffer = Marshal.AllocHGlobal((int)bytes);
         try {
-            int size = Marshal.SizeOf(typeof(Item22));
+            int size = Marshal.SizeOf(typeof(CounterItem));
             uint expected = bytes;
             if (PdhGetFormattedCounterArrayW(counter, 0x200, ref bytes, out count, buffer) != 0 || (ulong)count > expected / (uint)size) return result;
             for (int n = 0; n < (int)count; n++) {
-                Item22 row = (Item22)Marshal.PtrToStructure(IntPtr.Add(buffer, n * size), typeof(Item22));
+                CounterItem row = (CounterItem)Marshal.PtrToStructure(IntPtr.Add(buffer, n * size), typeof(CounterItem));
                 if (row.name != IntPtr.Zero && row.data.status <= 1 && row.data.value >= 0) result[Marshal.PtrToStringUni(row.name)] = row.data.value;
             }
         } finally {Marshal.FreeHGlobal(buffer);}
@@ -84,7 +84,7 @@ internal class Hardware {
     }
 
     // Associa cada processador lógico à classe publicada e ao adaptador PDH.
-    public static string Cores22() {
+    public static string Cores() {
         uint size;
         // Consulta-se a dimensão antes de capturar a topologia.
         GetSystemCpuSetInformation(null, 0, out size, IntPtr.Zero, 0);
@@ -139,8 +139,8 @@ internal class Hardware {
                 }
             }
             if (hasShared && hasDedicated) {
-                var barrash = Array22(shared);
-                var dedicatedArray = Array22(dedicated);
+                var barrash = CounterArray(shared);
+                var dedicatedArray = CounterArray(dedicated);
                 int seen = 0;
                 // Only instance names present in both counters are listed. They are sorted so that
                 // the numbering 1, 2 and so on stays the same between calls. Byte values are
@@ -337,7 +337,7 @@ internal class Hardware {
         private string powerName = "GPU", speed = Hardware.speed, vtype = Hardware.vtype;
         public long stamp;
         private bool utility;
-        private double? hot22, fan22, cpuMHz, temp, watts, load, gpuMHz, vramMHz, videoUsed;
+        private double? hotspot, fan, cpuMHz, temp, watts, load, gpuMHz, vramMHz, videoUsed;
 
         /// <summary>
         /// Reads the SMBIOS table once. It skips the eight-byte header ahead of the structures,
@@ -444,7 +444,7 @@ internal class Hardware {
             // GPU values are cleared before each read, so a source that stops answering shows null
             // rather than stale data. This has to come before Clocks, which may set gpuMHz and
             // vramMHz from NVML.
-            hot22 = fan22 = temp = watts = load = gpuMHz = vramMHz = null;
+            hotspot = fan = temp = watts = load = gpuMHz = vramMHz = null;
             Clocks();
             try {
                 Temp t = new Temp { size = Marshal.SizeOf(typeof(Temp)) };
@@ -461,8 +461,8 @@ internal class Hardware {
                     // temperature.
                     int temps = ADL_PMLOG_TEMPERATURE_EDGE + 9;
                     if (ADL2_New_QueryPMLogData_Get(adl, index, pmLog) == 0) {
-                        hot22 = Sensor(pmLog, 27); if (!(hot22 > 0 && hot22 < 160)) hot22 = null;
-                        fan22 = Sensor(pmLog, 14);
+                        hotspot = Sensor(pmLog, 27); if (!(hotspot > 0 && hotspot < 160)) hotspot = null;
+                        fan = Sensor(pmLog, 14);
                         // Board power is preferred. If it is absent, chip power is used, and
                         // powerName records which one was used.
                         int? mighty = Sensor(pmLog, boardPower); powerName = mighty != null ? "Placa" : "Chip";
@@ -491,7 +491,7 @@ internal class Hardware {
         public void Apply() {
             stableCpu = averaged; windowsRam = percent; Hardware.stamp = stamp;
             Hardware.cpu = cpu; Hardware.utility = utility; Hardware.ram = ram; Hardware.gb = gb; Hardware.used = used;
-            Hardware.hot22 = hot22; Hardware.fan22 = fan22; Hardware.temp = temp; Hardware.watts = watts; Hardware.load = load;
+            Hardware.hotspot = hotspot; Hardware.fan = fan; Hardware.temp = temp; Hardware.watts = watts; Hardware.load = load;
             Hardware.gpuMHz = gpuMHz; Hardware.vramMHz = vramMHz; Hardware.cpuMHz = cpuMHz; Hardware.videoUsed = videoUsed; Hardware.videoGB = videoGB;
             Hardware.powerName = powerName; Hardware.speed = speed; Hardware.vtype = vtype;
         }
@@ -540,7 +540,7 @@ internal class Hardware {
     [StructLayout(LayoutKind.Sequential)] private struct NVMemory {public ulong total, free, used;}
 
     private delegate IntPtr Alloc(int n);
-    [StructLayout(LayoutKind.Sequential)] private struct Item22 {public IntPtr name; public CounterValue data;}
+    [StructLayout(LayoutKind.Sequential)] private struct CounterItem {public IntPtr name; public CounterValue data;}
     /// <summary>
     /// Read by GlobalMemoryStatusEx. Its size field must be set before the call, as Read does.
     /// </summary>

@@ -91,7 +91,7 @@ class Capture
     static void Put(List<double> to, double? v) { if (v != null) to.Add(v.Value); }
     static double? Mean(List<double> l) { return l.Count == 0 ? (double?)null : l.Average(); }
     /// <summary>
-    /// In the order of App.labels21.
+    /// In the order of App.benchLabels.
     /// </summary>
     public double?[] Values()
     {

@@ -1,5 +1,5 @@
 // Frame statistics of a session (Run) and of a benchmark window (Capture), with the numbers the
-// panel's own self-checks pin (Test21, SelfCheck).
+// panel's own self-checks pin (TestStats, SelfCheck).
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
