@@ -10,16 +10,10 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-
-/// <summary>
-/// One row of equal cards, as the memory page lays out its three readings.
-/// </summary>
-class UniformGridEx : UniformGrid { public UniformGridEx() { Rows = 1; } }
 
 partial class App
 {

@@ -19,6 +19,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -423,7 +424,7 @@ internal partial class App {
     /// apps.
     /// </summary>
     private static void MemoryPage() {
-        UniformGridEx grid = new UniformGridEx(); List<TextBlock> values = new List<TextBlock>();
+        UniformGrid grid = new UniformGrid { Rows = 1 }; List<TextBlock> values = new List<TextBlock>();
         foreach (string title in new[] { "RAM DISPONÍVEL", "CACHE DO WINDOWS", "MEMÓRIA COMPROMETIDA" }) {
             StackPanel p = new StackPanel(); p.Children.Add(Label(title, 12, "#A3A6BB", true));
             TextBlock t = Label("—", 22, "#FFFFFF", true); values.Add(t); p.Children.Add(t); grid.Children.Add(Card(p, "#1B1C25", 16));
