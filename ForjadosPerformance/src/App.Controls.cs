@@ -87,7 +87,7 @@ partial class App
     /// </summary>
     static void Avatar(Border face, TextBlock letter, BitmapSource photo, string hex, string name)
     {
-        face.Background = photo != null ? (Brush)new ImageBrush(photo) { Stretch = Stretch.UniformToFill } : Color(hex);
+        face.Background = photo != null ? new ImageBrush(photo) { Stretch = Stretch.UniformToFill } : Color(hex);
         letter.Text = name.Trim() == "" ? "" : StringInfo.GetNextTextElement(name.Trim()).ToUpper();
         letter.Visibility = photo == null ? Visibility.Visible : Visibility.Collapsed;
     }

@@ -242,7 +242,7 @@ internal partial class App
         if (preview) return;
         w.SourceInitialized += delegate {
             hookHwnd = new System.Windows.Interop.WindowInteropHelper(w).Handle;
-            System.Windows.Interop.HwndSource.FromHwnd(hookHwnd).AddHook(new System.Windows.Interop.HwndSourceHook(KeyHandler));
+            System.Windows.Interop.HwndSource.FromHwnd(hookHwnd).AddHook(KeyHandler);
             // The handle exists only once SourceInitialized fires. If the saved hotkey is taken,
             // each other entry is tried in order until one registers.
             if (ownsControl && !Bind(hotkey))

@@ -80,7 +80,7 @@ internal partial class App {
             if (ps.Length != 1) { MessageBox.Show("Abra uma janela do Roblox para testar."); return 2; }
             using (Process player = ps[0]) {
                 target = player.Id; game = player.ProcessName; output.Add("Roblox • PID " + target + " • " + DateTime.Now.ToString("s"));
-                using (Stream iconStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("UI")) w = (Window)XamlReader.Load(iconStream);
+                using (Stream uiStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("UI")) w = (Window)XamlReader.Load(uiStream);
                 using (Stream brandStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Brand")) {
                     // OnLoad decodes the image while the stream is still open, so the using block
                     // can dispose it; Freeze makes the bitmap usable from other threads.
@@ -344,8 +344,7 @@ internal partial class App {
     /// it is 600 in trial or light mode, 400 when thrifty, and otherwise 200.
     /// </summary>
     private static void Pace() {
-        int v = ((w.WindowState == WindowState.Minimized || !w.IsVisible) && !overlayEnabled && !preview) ? target == 0 ? 1000 : lightTrial || lightSaved ? 600 : 400 : lightTrial || lightSaved ? 600 : thrifty ? 400 : 200;
-        Hardware.interval = v;
+        Hardware.interval = ((w.WindowState == WindowState.Minimized || !w.IsVisible) && !overlayEnabled && !preview) ? target == 0 ? 1000 : lightTrial || lightSaved ? 600 : 400 : lightTrial || lightSaved ? 600 : thrifty ? 400 : 200;
     }
     /// <summary>
     /// Runs once per sample: sets the pace, records preview timing statistics and redraws only the

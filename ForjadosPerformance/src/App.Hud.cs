@@ -63,7 +63,7 @@ partial class App
         // Any old overlay is closed before the checks, so turning the overlay off, entering
         // preview or losing ownsControl all leave no window behind.
         ReleaseOsd();
-        Button b=El<Button>("hud"); b.Content=overlayEnabled?"FPS  •  Ligado":"Ativar overlay FPS"; HudColors();
+        El<Button>("hud").Content=overlayEnabled?"FPS  •  Ligado":"Ativar overlay FPS"; HudColors();
         if(hud!=null) { hud.Close(); hud=null; }
         if(!overlayEnabled || preview || !ownsControl) return;
         BuildHud(); hud.Show(); FollowGame();
@@ -149,8 +149,8 @@ partial class App
         // The FPS number turns green once it reaches the goal, for example 60 against a goal of
         // 60, and uses the accent colour otherwise.
         rate.Foreground=Color(fps!=null && fps>=goal?"#4AE0AC":accent);
-        avgLine.Text=Fmt(session==null?(double?)null:session.Avg); lowLine.Text=Fmt(session==null?(double?)null:session.min);
-        highLine.Text=Fmt(session==null?(double?)null:session.max); oneLine.Text=Fmt(session==null?(double?)null:session.Low);
+        avgLine.Text=Fmt(session==null?null:session.Avg); lowLine.Text=Fmt(session==null?null:session.min);
+        highLine.Text=Fmt(session==null?null:session.max); oneLine.Text=Fmt(session==null?null:session.Low);
         HudMetrics(fps);
         // Status priority: no target process, then a blocked ETW session, then the frame source's
         // own state while there is no FPS, and only then the game name.
@@ -176,8 +176,8 @@ partial class App
         if(test.Low!=20 || Math.Abs(test.Avg.Value-96.153846)>.001) throw new Exception("FPS");
         // Zero opacity lets the overlay lay itself out and render without being visible on screen.
         BuildHud(); hud.ShowActivated=false; hud.Opacity=0; hud.Show(); hud.UpdateLayout();
-        var run=new RenderTargetBitmap(354, (int)Math.Ceiling(hudFrame.ActualHeight), 96, 96, PixelFormats.Pbgra32);
-        run.Render(hudFrame); var encoder=new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(run));
+        var bitmap=new RenderTargetBitmap(354, (int)Math.Ceiling(hudFrame.ActualHeight), 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(hudFrame); var encoder=new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap));
         using(var f=File.Create(Path.Combine(Energy.dir,"Overlay.png"))) encoder.Save(f);
         string p=Path.Combine(Energy.dir,"teste.txt");
         // The log records the live extended style as hex next to the label texts, so the window
@@ -190,8 +190,8 @@ partial class App
             // fill the trail.
             session.Add(Enumerable.Repeat(1000.0/i,i).ToList()); UpdateRun(i);}
         titleLine.Text="FPS SIMULADOS    /    TESTE DE INTERFACE"; hud.UpdateLayout();
-        run=new RenderTargetBitmap(354, (int)Math.Ceiling(hudFrame.ActualHeight), 96, 96, PixelFormats.Pbgra32);
-        run.Render(hudFrame); encoder=new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(run));
+        bitmap=new RenderTargetBitmap(354, (int)Math.Ceiling(hudFrame.ActualHeight), 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(hudFrame); encoder=new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap));
         using(var f=File.Create(Path.Combine(Energy.dir,"Exemplo.png"))) encoder.Save(f);
         FinishRun();
         // The expected log fields follow from the simulated data: 4289 frames over 36 seconds
@@ -223,12 +223,12 @@ partial class App
     /// Each palette has 13 colours that match the 13 keys by position. The themes are separated by
     /// "|" and indexed by theme.
     /// </summary>
-    static void ApplyTheme() { string[] names=("0C0D11 111116 F9F9FC C4C5CF 37373F 202127 FF334B B097FF A4D7F3 441921 1B0E14 23242A 111216|"
+    static void ApplyTheme() { string[] palettes=("0C0D11 111116 F9F9FC C4C5CF 37373F 202127 FF334B B097FF A4D7F3 441921 1B0E14 23242A 111216|"
         +"0B0B0C 111112 F8F8F8 CBCBCD 39393C 212123 EEEEEF EEEEF0 E0E0E1 29292B 101012 252526 111112|"
-        +"F4EFED FBF7F5 201D20 504D56 D2CAC9 EAE4E3 C91229 7550B9 386886 FADFDA FFF9F7 FFFFFF F5F0EF").Split('|'), key="Base Side Text Muted Edge ButtonBg Accent Ram Blue RedA RedB Top Bottom".Split();
+        +"F4EFED FBF7F5 201D20 504D56 D2CAC9 EAE4E3 C91229 7550B9 386886 FADFDA FFF9F7 FFFFFF F5F0EF").Split('|'), keys="Base Side Text Muted Edge ButtonBg Accent Ram Blue RedA RedB Top Bottom".Split();
         // Keys 9 and 10 (RedA, RedB) are stored as Color values, not brushes, so code that reads
         // them must cast to Color.
-        string[] v=names[theme].Split(); for(int i=0;i<key.Length;i++) w.Resources[key[i]]=i==9||i==10 ? (object)Tone("#"+v[i]) : Color("#"+v[i]);
+        string[] v=palettes[theme].Split(); for(int i=0;i<keys.Length;i++) w.Resources[keys[i]]=i==9||i==10 ? (object)Tone("#"+v[i]) : Color("#"+v[i]);
         w.Resources["Tile"]=new LinearGradientBrush(Tone(Ink("Top").ToString()), Tone(Ink("Bottom").ToString()), 57);
         // The grey theme turns the brand image into 8-bit greyscale. The others keep it in colour.
         El<Button>("profile").Background=Highlight(); El<Border>("brand").Background=new ImageBrush(theme==1?new FormatConvertedBitmap(brandImage,PixelFormats.Gray8,null,0):brandImage){Stretch=Stretch.UniformToFill};

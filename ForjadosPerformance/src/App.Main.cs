@@ -59,7 +59,7 @@ partial class App
         LoadWindow(); panel = El<StackPanel>("controls");
         Hardware.Init(); if (Hardware.amd) El<System.Windows.Shapes.Path>("mark2").Data = El<System.Windows.Shapes.Path>("mark0").Data;
         Decorate();
-        foreach (string key in menu) { string item = key; El<Button>(item).Click += delegate { Page(item); }; }
+        foreach (string item in menu) { El<Button>(item).Click += delegate { Page(item); }; }
         El<Button>("toggle").Click += delegate { auto = !auto; Save(); Page(tab); };
         El<Button>("hud").Click += delegate { overlayEnabled = !overlayEnabled; SaveExtras(); SyncHud(); if (tab == "history") Page(tab); };
         El<Button>("profile").Click += delegate { Page("account"); };

@@ -303,8 +303,7 @@ partial class App
         options.Children.Add(modes);
         foreach (bool compactMode in new[] { false, true })
         {
-            Action mode = () => { small = compactMode; draw(); };
-            Button b = OButton(compactMode ? "Compacto" : "Completo", mode);
+            Button b = OButton(compactMode ? "Compacto" : "Completo", () => { small = compactMode; draw(); });
             modes.Children.Add(b);
             draws.Add(delegate { b.Background = small == compactMode ? Highlight() : Ink("ButtonBg"); b.Foreground = small == compactMode ? Brushes.White : Ink("Muted"); });
         }
@@ -350,9 +349,9 @@ partial class App
         }, true);
         DockPanel.SetDock(save, Dock.Right);
         footer.Children.Add(save);
-        Button calibrate = OButton("Vincular log da CPU", SensorLog.Select, false);
-        DockPanel.SetDock(calibrate, Dock.Right);
-        footer.Children.Add(calibrate);
+        Button cpuLog = OButton("Vincular log da CPU", SensorLog.Select, false);
+        DockPanel.SetDock(cpuLog, Dock.Right);
+        footer.Children.Add(cpuLog);
         Button sensors = OButton("Verificar sensores", delegate
         {
             CpuThermal.Refresh();
@@ -402,7 +401,7 @@ partial class App
         if (!Shows(10)) { videoLine.Text = videoLine.Text.Split('•')[0]; ramLine.Text = string.Join(" • ", ramLine.Text.Split('•').Take(2)); }
         // Frametime is 1000 / fps, so 125 fps shows 8 ms. A null or zero fps shows no value, which
         // avoids dividing by zero.
-        extraLine.Text = (!Shows(2) ? "" : "0,1% LOW   " + Fmt(session == null ? (double?)null : session.Tail(1000)) + "    ") + (!Shows(3) ? "" : "QUADRO   " + N(fps == null || fps <= 0 ? (double?)null : (double?)(1000 / fps), " ms"));
+        extraLine.Text = (!Shows(2) ? "" : "0,1% LOW   " + Fmt(session == null ? (double?)null : session.Tail(1000)) + "    ") + (!Shows(3) ? "" : "QUADRO   " + N(fps == null || fps <= 0 ? (double?)null : 1000 / fps, " ms"));
         rate.Foreground = Color(fpsColors[hudColor]);
     }
     static string manualFile { get { return dataFile("plano-manual.bak"); } }
@@ -417,24 +416,24 @@ partial class App
         if (target != 0) return Energy.Change(plan, true);
         try {
             Guid original = Energy.Active(); if (!Energy.plans.ContainsKey(original)) return "Plano original desconhecido.";
-            Guid owner = original;
+            Guid returnTo = original;
             if (File.Exists(manualFile)) {
                 string[] old = File.ReadAllLines(manualFile); Guid savedManual;
-                if (old.Length != 2 || !Guid.TryParse(old[0], out owner) || !Guid.TryParse(old[1], out savedManual)) return "Backup de energia inválido.";
+                if (old.Length != 2 || !Guid.TryParse(old[0], out returnTo) || !Guid.TryParse(old[1], out savedManual)) return "Backup de energia inválido.";
                 // If the active plan no longer matches the saved applied plan, it was changed
                 // elsewhere, so the current plan becomes the new one to return to.
-                if (original != savedManual) owner = original;
+                if (original != savedManual) returnTo = original;
             }
             // The backup is written before the switch, so a failure during the change still leaves
             // a restore record.
-            Ledger.Atomic(manualFile, owner + Environment.NewLine + plan);
+            Ledger.Atomic(manualFile, returnTo + Environment.NewLine + plan);
             string message = Energy.Change(plan, false);
             // If the switch did not take, the backup's applied field is set back to the active
             // plan.
-            if (Energy.Active() != plan) Ledger.Atomic(manualFile, owner + Environment.NewLine + original);
+            if (Energy.Active() != plan) Ledger.Atomic(manualFile, returnTo + Environment.NewLine + original);
             // When the active plan is the one to return to, there is nothing to undo, so the
             // backup is removed.
-            if (Energy.Active() == owner) File.Delete(manualFile);
+            if (Energy.Active() == returnTo) File.Delete(manualFile);
             Ledger.Log("Energia manual", message); return message;
         } catch (Exception ex) { Ledger.Log("Energia manual", ex.Message); return ex.Message; }
     }

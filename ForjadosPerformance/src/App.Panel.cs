@@ -182,7 +182,7 @@ partial class App
     {
         // The text is assigned only when it changes, since Tick calls this every tick for many
         // labels.
-        TextBlock block = (TextBlock)El<FrameworkElement>(key); if (block.Text != text) block.Text = text;
+        TextBlock block = El<TextBlock>(key); if (block.Text != text) block.Text = text;
     }
 
     /// <summary>
@@ -393,12 +393,12 @@ partial class App
         // size makes the bitmap constructor throw.
         w.UpdateLayout();
         Border shell = El<Border>("shell");
-        int x = (int)shell.ActualWidth;
-        int y = (int)shell.ActualHeight;
-        RenderTargetBitmap bitmap = new RenderTargetBitmap(x, y, 96, 96, PixelFormats.Pbgra32);
+        int width = (int)shell.ActualWidth;
+        int height = (int)shell.ActualHeight;
+        RenderTargetBitmap bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
         DrawingVisual visual = new DrawingVisual();
         using (DrawingContext context = visual.RenderOpen())
-            context.DrawRectangle(new VisualBrush(shell) { Stretch = Stretch.Fill }, null, new Rect(0, 0, x, y));
+            context.DrawRectangle(new VisualBrush(shell) { Stretch = Stretch.Fill }, null, new Rect(0, 0, width, height));
         bitmap.Render(visual);
         PngBitmapEncoder encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));

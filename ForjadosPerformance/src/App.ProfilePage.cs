@@ -53,11 +53,10 @@ partial class App
         // Draws 34 faint curves whose points shift with i, giving a fanned pattern; the canvas
         // clips whatever falls outside the 140-pixel band.
         for (int i = 0; i < 34; i++) {
-            var curve = new System.Windows.Shapes.Path {
+            art.Children.Add(new System.Windows.Shapes.Path {
                 Data = Geometry.Parse("M 470," + (170 + i * 2) + " Q 675," + (20 - i * 4) + " 740," + (92 - i * 3) + " T 1090,-60"),
                 Stroke = Brushes.White, Opacity = .17, StrokeThickness = 1
-            };
-            art.Children.Add(curve);
+            });
         }
         panel.Children.Add(band);
 
@@ -124,8 +123,7 @@ partial class App
         }, "#2A2B36"));
         chooser.Children.Add(Btn("Usar inicial", () => { photo = null; update(); }, "#2A2B36"));
         // Each swatch button only sets chosen and repaints; nothing is stored until save.
-        foreach (var swatch in colors) {
-            var color = swatch;
+        foreach (var color in colors) {
             var b = Btn("", () => { chosen = color; update(); }, color);
             b.Width = 38; b.ToolTip = "Aplicar cor";
             chooser.Children.Add(b);

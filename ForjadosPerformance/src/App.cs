@@ -138,8 +138,7 @@ internal partial class App
     static TextBlock Block(string title)
     {
         StackPanel stack=new StackPanel();
-        TextBlock t=Label(title,14,"#FE7083",true);
-        stack.Children.Add(t);
+        stack.Children.Add(Label(title,14,"#FE7083",true));
         TextBlock body=Label("",15,"#EEEEF4",false);body.Margin=new Thickness(0,6,0,0);body.TextWrapping=TextWrapping.Wrap;body.TextTrimming=TextTrimming.None;
         stack.Children.Add(body);
         panel.Children.Add(Card(stack,"#1B1C25",16));
@@ -154,8 +153,7 @@ internal partial class App
     /// </summary>
     static bool RealPressure()
     {
-        ProbeData.Sample p=ProbeData.current;
-        double?[] v=p.v;
+        double?[] v=ProbeData.current.v;
         return Hardware.gb>0 && Hardware.ram>=threshold && Hardware.gb-Hardware.used<Math.Max(1,Hardware.gb*.09) && ((v[7]>=85 && v[7]!=null) || (v[6]>30 && v[6]!=null) || Hardware.ram>=96);
     }
 
@@ -166,8 +164,7 @@ internal partial class App
     static int Count(bool on,int old){return on?Math.Min(30,old+1):0;}
     static void Evaluate()
     {
-        ProbeData.Sample p=ProbeData.current;
-        double?[] v=p.v;
+        double?[] v=ProbeData.current.v;
         // CPU counts at a stable 90% or more; GPU needs 95% or more, and a missing GPU reading
         // never counts.
         cpuBusy=Count(Hardware.stableCpu>=90,cpuBusy);gpuBusy=Count(Hardware.load>=95 && Hardware.load!=null,gpuBusy);
@@ -222,11 +219,11 @@ internal partial class App
         highs=Block("PROCESSOS   /   MAIORES CONSUMOS OBSERVADOS");
         online=Block("REDE   /   RECEPÇÃO + ENVIO");
         WrapPanel actions=new WrapPanel();panel.Children.Add(actions);
-        actions.Children.Add(Btn("Testar roteador",new System.Action(PingTest),accent));
+        actions.Children.Add(Btn("Testar roteador",PingTest,accent));
         actions.Children.Add(Btn("Banda por aplicativo   ↗",()=>NativeTool("resmon.exe"),"#2A2B36"));
         actions.Children.Add(Btn("Limites de download   ↗",()=>SystemPage("delivery-optimization-advanced"),"#2A2B36"));
-        actions.Children.Add(Btn("Atualizar hardware",new System.Action(RefreshInventory),"#2A2B36"));
-        actions.Children.Add(Btn("DPC e ISR   /   Abrir ETL",new System.Action(OpenEtl),"#2A2B36"));
+        actions.Children.Add(Btn("Atualizar hardware",RefreshInventory,"#2A2B36"));
+        actions.Children.Add(Btn("DPC e ISR   /   Abrir ETL",OpenEtl,"#2A2B36"));
         disks=Block("INVENTÁRIO   /   SISTEMA E VOLUMES");
         Info("O painel mostra a política do TRIM e o estado publicado pelo Windows. Uma unidade sem leitura exige diagnóstico do fabricante. O Monitor de Recursos detalha a rede por processo.",14);
         UpdateLab();

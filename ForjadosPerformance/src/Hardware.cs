@@ -139,14 +139,14 @@ internal class Hardware {
                 }
             }
             if (hasShared && hasDedicated) {
-                var barrash = CounterArray(shared);
+                var sharedArray = CounterArray(shared);
                 var dedicatedArray = CounterArray(dedicated);
                 int seen = 0;
                 // Only instance names present in both counters are listed. They are sorted so that
                 // the numbering 1, 2 and so on stays the same between calls. Byte values are
                 // divided twice by 1024 to give MiB.
-                foreach (var name in barrash.Keys.Intersect(dedicatedArray.Keys).OrderBy(k => k))
-                    output.Append("\nAdaptador PDH " + (++seen) + "   •   dedicada " + (dedicatedArray[name] / 1024 / 1024).ToString("0") + " MiB   •   compartilhada " + (barrash[name] / 1024 / 1024).ToString("0") + " MiB");
+                foreach (var name in sharedArray.Keys.Intersect(dedicatedArray.Keys).OrderBy(k => k))
+                    output.Append("\nAdaptador PDH " + (++seen) + "   •   dedicada " + (dedicatedArray[name] / 1024 / 1024).ToString("0") + " MiB   •   compartilhada " + (sharedArray[name] / 1024 / 1024).ToString("0") + " MiB");
             }
             return output.ToString();
         } finally {PdhCloseQuery(query);}
@@ -224,10 +224,10 @@ internal class Hardware {
             // description read.
             if (root != null) foreach (string adapter in root.GetSubKeyNames().Where(x => x.Length == 4 && char.IsDigit(x[0]))) {
                 using (RegistryKey entry = root.OpenSubKey(adapter)) {
-                    string category = entry.GetValue("DriverDesc") as string;
-                    if (category == null) continue;
-                    gpu = category;
-                    if (category.Contains("Radeon") || category.Contains("NVIDIA")) break;
+                    string description = entry.GetValue("DriverDesc") as string;
+                    if (description == null) continue;
+                    gpu = description;
+                    if (description.Contains("Radeon") || description.Contains("NVIDIA")) break;
                 }
             }
         }
@@ -321,7 +321,7 @@ internal class Hardware {
             ulong reasons; int r = nvmlDeviceGetCurrentClocksEventReasons(device, out reasons);
             // 0x00000020 SW thermal + 0x00000040 HW thermal. Outras bits são
             // potência/ociosidade e não entram nesta interpretação.
-            string next = r != 0 ? "Estado térmico indisponível" : (reasons & 0x60)!=0 ? "NVML indica redução térmica de frequência" : "NVML sem limitação térmica neste instante"; thermalState = next;
+            thermalState = r != 0 ? "Estado térmico indisponível" : (reasons & 0x60)!=0 ? "NVML indica redução térmica de frequência" : "NVML sem limitação térmica neste instante";
         } catch (EntryPointNotFoundException) {missingReason = true;}
     }
 
@@ -361,7 +361,7 @@ internal class Hardware {
                         // When the 16-bit field is 0xFFFF, the code falls back to the 32-bit field
                         // at offset 88, but only if the structure is at least 92 bytes long.
                         // Otherwise it gets 0, which is discarded.
-                        if (v == 0xFFFF) v = (uint)(length >= 92 ? BitConverter.ToUInt32(content, offset + 88) : 0);
+                        if (v == 0xFFFF) v = length >= 92 ? BitConverter.ToUInt32(content, offset + 88) : 0;
                         if (v > 0 && v < 0xFFFF) speeds.Add(v);
                     }
                     // Skips the formatted part, then the string area up to the double zero. The
@@ -465,8 +465,8 @@ internal class Hardware {
                         fan = Sensor(pmLog, 14);
                         // Board power is preferred. If it is absent, chip power is used, and
                         // powerName records which one was used.
-                        int? mighty = Sensor(pmLog, boardPower); powerName = mighty != null ? "Placa" : "Chip";
-                        watts = mighty ?? Sensor(pmLog, chipPower); load = Sensor(pmLog, activity);
+                        int? board = Sensor(pmLog, boardPower); powerName = board != null ? "Placa" : "Chip";
+                        watts = board ?? Sensor(pmLog, chipPower); load = Sensor(pmLog, activity);
                         gpuMHz = Sensor(pmLog, 1); vramMHz = Sensor(pmLog, 2);
                     }
                     if (pmLog[temps] != 0 && pmLog[temps+1] > 0 && pmLog[temps+1] < 160) temp = pmLog[temps+1];

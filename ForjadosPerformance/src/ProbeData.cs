@@ -133,13 +133,13 @@ internal static class ProbeData
                 if (p.Id == 0 || p.Id == 4) continue;
                 // Processes whose times cannot be read are left out of both rankings.
                 long start; double seconds; if (!ProcessStats.Cpu(p.Id, out start, out seconds)) continue;
-                double wanted; Tuple<long, double> old;
+                double share; Tuple<long, double> old;
                 // CPU share over all logical processors, clamped to 0–100; e.g. 0.4 s of CPU over
                 // dt = 1 s on 4 processors gives 0.4 / 1 × 100 / 4 = 10%. A new pid or a restarted
                 // one (start time differs) gets -1, meaning not measured yet.
-                wanted = previous.TryGetValue(p.Id, out old) && old.Item1 == start && dt > 0 ? Math.Min(100, Math.Max(0, (seconds - old.Item2) / dt * 100 / Environment.ProcessorCount)) : -1;
+                share = previous.TryGetValue(p.Id, out old) && old.Item1 == start && dt > 0 ? Math.Min(100, Math.Max(0, (seconds - old.Item2) / dt * 100 / Environment.ProcessorCount)) : -1;
                 cpu[p.Id] = Tuple.Create(start, seconds);
-                items.Add(Tuple.Create(wanted, p.ProcessName, p.WorkingSet64));
+                items.Add(Tuple.Create(share, p.ProcessName, p.WorkingSet64));
             }
             catch (Exception) { }
         }

@@ -371,8 +371,7 @@ class Energy
             // restorable.
             Ledger.Atomic(backup, original + System.Environment.NewLine + next);
             Ledger.Log("Energia temporária", original + " → " + next);
-            uint result = PowerSetActiveScheme(System.IntPtr.Zero, ref next);
-            if (result == 0 && Active() == next) return true;
+            if (PowerSetActiveScheme(System.IntPtr.Zero, ref next) == 0 && Active() == next) return true;
             // On failure, a new record is removed through Restore, which finds the temporary plan
             // not active and just deletes the file. A pre-existing record gets its previous lines
             // written back.
@@ -659,7 +658,7 @@ class Frames
         if (now - last >= 1250 || recent.Count == 0)
         {
             if (!blocked && pm != null)
-                { string s = pm.HasExited ? "Captura encerrada" : "Aguardando quadros"; state = s; }
+                state = pm.HasExited ? "Captura encerrada" : "Aguardando quadros";
             recent.Clear();
             return null;
         }

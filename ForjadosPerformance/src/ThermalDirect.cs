@@ -98,8 +98,7 @@ internal static class ThermalDirect
                 }
             }
         }
-        Type c = lib.GetType("LibreHardwareMonitor.Hardware.Computer", true);
-        pc = Activator.CreateInstance(c);
+        pc = Activator.CreateInstance(lib.GetType("LibreHardwareMonitor.Hardware.Computer", true));
         pc.IsCpuEnabled = true;
         pc.Open();
     }
