@@ -385,7 +385,7 @@ internal partial class App {
     /// </summary>
     private static void MonitorRam() {
         if (Hardware.ram < threshold - 5) armed = true;
-        if (!preview && ownsControl && autoTrim && armed && ramBusy >= 3 && RealPressure() && target == 0 && (DateTime.UtcNow - previous).TotalMinutes >= 10) { armed = false; Trim(); }
+        if (!preview && ownsControl && autoTrim && armed && ramBusy >= 3 && RealPressure() && target == 0 && (DateTime.UtcNow - lastTrim).TotalMinutes >= 10) { armed = false; Trim(); }
     }
     private static void RamLabels() {
         if (tab != "memory" || ramNow == null) return;
@@ -395,16 +395,16 @@ internal partial class App {
         if (GetPerformanceInfo(out p, (uint)Marshal.SizeOf(typeof(Perf)))) { double unit = p.page.ToUInt64() / 1073741824.0;
             cacheNow.Text = (p.cache.ToUInt64() * unit).ToString("0.0") + " GB";
             commitNow.Text = (p.commit.ToUInt64() * unit).ToString("0.0") + " / " + (p.limit.ToUInt64() * unit).ToString("0.0") + " GB"; }
-        ramStatus.Text = message;
+        ramStatus.Text = ramMessage;
     }
     /// <summary>
-    /// Empties the working sets of listed, allowed, minimized apps and never the game. previous is
+    /// Empties the working sets of listed, allowed, minimized apps and never the game. lastTrim is
     /// set before the loop, so the ten-minute wait starts even when nothing is trimmed.
     /// </summary>
     private static void Trim() {
         if (preview) return;
         if (!RealPressure() || target != 0) { Say("notice", "Sem pressão confirmada ou jogo ativo. Nenhuma intervenção."); return; }
-        int count = 0; long recovered = 0; previous = DateTime.UtcNow;
+        int count = 0; long recovered = 0; lastTrim = DateTime.UtcNow;
         foreach (Process p in Process.GetProcesses()) using (p) try {
             // Only minimized processes whose allowed name is in minimizeList are touched.
             string name; if (p.Id == target || !IsIconic(p.MainWindowHandle) || !Allowed(p, out name) || !minimizeList.Contains(name)) continue;
@@ -415,8 +415,8 @@ internal partial class App {
             finally { CloseHandle(handle); }
         } catch (Exception) { }
         Hardware.Compact(); Ledger.Log("Memória", "Apps minimizados " + count + " • " + Size(recovered));
-        message = "Última ação às " + DateTime.Now.ToString("HH:mm") + "   •   Painel + " + count + " apps minimizados   •   Redução observada nos apps: " + Size(recovered);
-        if (ramStatus != null) ramStatus.Text = message;
+        ramMessage = "Última ação às " + DateTime.Now.ToString("HH:mm") + "   •   Painel + " + count + " apps minimizados   •   Redução observada nos apps: " + Size(recovered);
+        if (ramStatus != null) ramStatus.Text = ramMessage;
     }
     /// <summary>
     /// Builds the memory page: three value cards, mode and threshold buttons, and a checklist of
@@ -453,7 +453,7 @@ internal partial class App {
         }
         if (working.Count == 0) list.Children.Add(Label("Somente o painel está disponível.", 14, "#EEEEF4", false));
         panel.Children.Add(Card(new ScrollViewer { Content = list, MaxHeight = 118, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }, "#1B1C24", 9));
-        ramStatus = Label(message, 13, "#A4CFCD", false); panel.Children.Add(ramStatus);
+        ramStatus = Label(ramMessage, 13, "#A4CFCD", false); panel.Children.Add(ramStatus);
         // Calling MonitorRam here evaluates the automatic trim as soon as the page opens.
         ActionButton("Otimizar agora", true, Trim); ActionButton("Atualizar lista", false, delegate { Page(tab); }); MonitorRam();
     }

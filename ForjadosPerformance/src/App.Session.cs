@@ -24,12 +24,12 @@ partial class App
     static List<string> signals = new List<string>();
     static int seenTarget;
     /// <summary>
-    /// Memory control: armed re-arms below threshold - 5, previous is the last trim (UTC), message
+    /// Memory control: armed re-arms below threshold - 5, lastTrim is the last trim (UTC), ramMessage
     /// the memory page status. gaps and lag are the preview sample timings Summary reads.
     /// </summary>
     static bool armed = true;
-    static DateTime previous;
-    static string message = "Nenhuma ação de memória nesta sessão.";
+    static DateTime lastTrim;
+    static string ramMessage = "Nenhuma ação de memória nesta sessão.";
     static List<double> gaps = new List<double>(), lag = new List<double>();
     static string latestCores = "";
     /// <summary>
