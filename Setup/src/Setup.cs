@@ -18,7 +18,7 @@ internal class Setup{const string Title="Forjados Performance 2.2.2";static stri
  /// Any mismatch throws before a file is touched; a missing resource leaves s null, so CopyTo
  /// throws and Main returns 1.
  /// </summary>
- static byte[] Data(){using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("Performance"))using(var m=new MemoryStream()){s.CopyTo(m);var data=m.ToArray();if(Hash(data)!="49B57A3BF7EFE4969F62FF4B233529DB60F4EF6270E8FEE100E54A5EE75BE4C6")throw new IOException("Falha na verificação do aplicativo.");return data;}}
+ static byte[] Data(){using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("Performance"))using(var m=new MemoryStream()){s.CopyTo(m);var data=m.ToArray();if(Hash(data)!="A2D11F28B796E5C0A7415F267113B27A9E0A6A2102D69E461108ABA5B39DD19C")throw new IOException("Falha na verificação do aplicativo.");return data;}}
  // Where the runtime has no COM activation (Mono), the WScript.Shell stand-in built in stubs/ serves.
  static Type Shell(){try{return Type.GetTypeFromProgID("WScript.Shell");}catch(NotImplementedException){return Type.GetType("WScript.Shell",true);}}
  static void Change(bool remove)
